@@ -1,0 +1,9 @@
+using System;
+
+namespace SystemInformation
+{
+    public class Timestamp
+    {
+        public static long GetInMilliseconds => DateTimeOffset.Now.ToUnixTimeMilliseconds();
+    }
+}

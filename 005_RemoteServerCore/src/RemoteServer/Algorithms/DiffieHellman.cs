@@ -1,0 +1,217 @@
+using RemoteServer.Core;
+using RemoteServer.Core.Model;
+using System;
+using System.IO;
+using System.Linq;
+using System.Numerics;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace RemoteServer.Algorithms
+{
+    public static class DiffieHellman
+    {
+        private static readonly RNGCryptoServiceProvider Random = new RNGCryptoServiceProvider();
+        private static readonly BigInteger DevicePrivateKey = RandomInRangeFromZeroToPositive(Random, BigInteger.Parse(uint.MaxValue.ToString()));
+        private static readonly BigInteger DevicePublicKey = RandomInRangeFromZeroToPositive(Random, BigInteger.Parse(uint.MaxValue.ToString()));
+
+        public static byte[] SenderPublicKey;
+        public static byte[] ReceiverPublicKey;
+        private static byte[] _receiverKey;
+        private static byte[] _iv;
+        private static byte[] _encryptedMessage;
+
+        private static BigInteger RandomInRangeFromZeroToPositive(RandomNumberGenerator rng, BigInteger max)
+        {
+            const int dividend = 8;
+            var bytes = max.ToByteArray();
+
+            byte mask = 0x00;
+            var maxiumumByte = bytes[bytes.Length - 1];
+
+            for (var value = dividend - 1; value >= 0; --value)
+            {
+                if ((maxiumumByte & (1 << value)) == 0)
+                {
+                    continue;
+                }
+
+                var shift = dividend - 1 - value;
+                mask = (byte)(0xFF >> shift);
+                break;
+            }
+
+            BigInteger random;
+
+            do
+            {
+                rng.GetBytes(bytes);
+                bytes[bytes.Length - 1] &= mask;
+                random = new BigInteger(bytes);
+            } while (random > max);
+
+            return random;
+        }
+
+        public static BigInteger GetDeviceUuidKey(string deviceUuid)
+        {
+            var firstPart = BigInteger.Multiply(Ascii(deviceUuid, 1), Ascii(deviceUuid, 2));
+            var secondPart = BigInteger.Multiply(Ascii(deviceUuid, 8), Ascii(deviceUuid, 3));
+            var thirdPart =
+                BigInteger.Multiply(Ascii(deviceUuid, 4),
+                    BigInteger.Multiply(Ascii(deviceUuid, 7), Ascii(deviceUuid, 5)));
+            var fourthPart = BigInteger.Multiply(Ascii(deviceUuid, 6), Ascii(deviceUuid, 9));
+            return BigInteger.Add(BigInteger.Add(BigInteger.Add(firstPart, secondPart), thirdPart), fourthPart);
+        }
+
+        private static int Ascii(string deviceUuid, int index)
+        {
+            try
+            {
+                return (byte)deviceUuid[index - 1];
+            }
+            catch
+            {
+                return 0;
+            }
+        }
+
+        public static ConfigRequest GetConfigRequest(string deviceUuid)
+        {
+            var devicePublicKey = GetDeviceUuidKey(deviceUuid);
+            return new ConfigRequest(DevicePublicKey.ToString(), devicePublicKey.ToString(),
+                GeneratePrivatePublicPart(devicePublicKey).ToString());
+        }
+
+        private static BigInteger GeneratePrivatePublicPart(BigInteger serverPublicKey) =>
+            BigInteger.ModPow(serverPublicKey, DevicePrivateKey, DevicePublicKey);
+
+        private static BigInteger GenerateKeyFull(BigInteger keyPartServer) => 
+            BigInteger.ModPow(keyPartServer, DevicePrivateKey, DevicePublicKey);
+
+        public static async Task<SystemKeys> GenerateKeys(ConfigKeys it, string deviceUuid)
+        {
+            if(it == null)
+                return null;
+
+            var newKey = "GalraVia" + GenerateKeyFull(BigInteger.Parse(it.key_part_server)) + "Config";
+            var apiKey = string.Empty;
+            var apiSecret = string.Empty;
+            var encryptIv = string.Empty;
+            var encryptKey = string.Empty;
+
+            await Task.Run(() =>
+            {
+                apiKey = DecryptAndFormatKeys(newKey, deviceUuid, it.api_key);
+                apiSecret = DecryptAndFormatKeys(newKey, deviceUuid, it.api_secret);
+                encryptIv = DecryptAndFormatKeys(newKey, deviceUuid, it.encrypt_iv);
+                encryptKey = DecryptAndFormatKeys(newKey, deviceUuid, it.encrypt_key);
+            });
+            
+            return new SystemKeys(apiKey, apiSecret, encryptKey , encryptIv );
+        }
+
+        private static string DecryptAndFormatKeys(string key, string deviceUuid, string encrypt)
+        {
+            var decrypted = DecryptAes(key, deviceUuid, encrypt);
+            int start = decrypted.IndexOf("\"", StringComparison.Ordinal);
+            int end = decrypted.IndexOf("\"", start + 1, StringComparison.Ordinal);
+            return decrypted.Substring(start + 1, end - start - 1);
+        }
+
+        public static string DecryptPin(string key,string token, string encrypted)
+        {
+                return new string(DecryptAes(key,token, encrypted).Where(char.IsDigit).ToArray());
+        }
+        
+        public static string DecryptAes(string key1, string key2, string text)
+        {
+            var rDelAesCryptoProvider = new AesCryptoServiceProvider();
+            rDelAesCryptoProvider.IV = Encoding.UTF8.GetBytes(key2.Take(16).ToArray());
+            rDelAesCryptoProvider.Key = Encoding.UTF8.GetBytes(key1.Take(16).ToArray());
+            rDelAesCryptoProvider.Mode = CipherMode.CBC;
+            rDelAesCryptoProvider.Padding = PaddingMode.None;
+            var decryptedString = Convert.FromBase64String(text);
+
+            using (var encryptor = rDelAesCryptoProvider.CreateDecryptor())
+            {
+
+                var decrypted = encryptor.TransformFinalBlock(decryptedString, 0, decryptedString.Length);
+                return Encoding.UTF8.GetString(decrypted);
+            }
+        }
+
+        private static byte[] Encrypt(byte[] key, string secretMessage, out byte[] encryptedMessage, out byte[] iv)
+        {
+            using (Aes aesAlg = new AesCryptoServiceProvider())
+            {
+                aesAlg.Key = key;
+
+                iv = aesAlg.IV;
+
+                using (MemoryStream msEncrypt = new MemoryStream())
+                {
+                    using (var csEncrypt = new CryptoStream(msEncrypt, aesAlg.CreateEncryptor(), CryptoStreamMode.Write))
+                    {
+                        var toEncryptArray = Encoding.UTF8.GetBytes(secretMessage);
+
+                        csEncrypt.Write(toEncryptArray, 0, toEncryptArray.Length);
+
+                        csEncrypt.Close();
+
+                        encryptedMessage = msEncrypt.ToArray();
+                        return encryptedMessage;
+                    }
+                   
+                }
+            }
+        }
+
+        public static string Decrypt(byte[] encryptedMessage)
+        {
+
+            using (Aes aesAlg = new AesCryptoServiceProvider())
+            {
+                aesAlg.Key = _receiverKey;
+                aesAlg.IV = _iv;
+
+                using (MemoryStream msDecrypt = new MemoryStream())
+                {
+                    using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, aesAlg.CreateDecryptor(), CryptoStreamMode.Write))
+                    {
+                        csDecrypt.Write(encryptedMessage, 0, encryptedMessage.Length);
+                        csDecrypt.Close();
+                        return Encoding.UTF8.GetString(msDecrypt.ToArray());
+                    }
+                  
+                }
+            }
+        }
+
+
+        public static void InitConfiguration()
+        {
+            using (var elDiffieHellman = new ECDiffieHellmanCng())
+            {
+                elDiffieHellman.KeyDerivationFunction = ECDiffieHellmanKeyDerivationFunction.Hash;
+                elDiffieHellman.HashAlgorithm = CngAlgorithm.Sha256;
+                ReceiverPublicKey = elDiffieHellman.PublicKey.ToByteArray();
+                _receiverKey = elDiffieHellman.DeriveKeyMaterial(CngKey.Import(SenderPublicKey, CngKeyBlobFormat.EccPublicBlob));
+            }
+        }
+
+        public static byte[] SendEncrypted(string message)
+        {
+            using (var elDiffieHellman = new ECDiffieHellmanCng())
+            {
+                elDiffieHellman.KeyDerivationFunction = ECDiffieHellmanKeyDerivationFunction.Hash;
+                elDiffieHellman.HashAlgorithm = CngAlgorithm.Sha256;
+                SenderPublicKey = elDiffieHellman.PublicKey.ToByteArray();
+                var key = CngKey.Import(ReceiverPublicKey, CngKeyBlobFormat.EccPublicBlob);
+
+                return Encrypt(elDiffieHellman.DeriveKeyMaterial(key), message, out _encryptedMessage, out _iv);
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Text;
+
+namespace NetworkFilter
+{
+    public class ClientState
+    {
+        public StringBuilder PipelineInfo { get; } = new StringBuilder();
+    }
+}

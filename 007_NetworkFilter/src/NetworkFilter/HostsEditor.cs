@@ -1,0 +1,38 @@
+using Logger;
+using System;
+using System.IO;
+
+namespace NetworkFilter
+{
+    /// <summary>
+    /// Edits the Windows hosts file in place.
+    /// </summary>
+    public class HostsEditor
+    {
+        private const string HostsPath = @"system32\drivers\etc\hosts";
+
+        public static void Add()
+        {
+            // The path is built from the Windows folder. The call needs write access to the hosts
+            // file, and it appends to the file, so calling it twice writes the entries twice.
+            using (var writer = File.AppendText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), HostsPath)))
+            {
+                // WriteLine adds a second newline after Environment.NewLine. The blank lines keep
+                // the first entry from running onto an existing last line that has no line ending.
+                writer.WriteLine(Environment.NewLine);
+
+                foreach (var line in Hosts.GetHosts())
+                {
+                    writer.WriteLine(line);
+                }
+            }
+        }
+
+        public static void Clean()
+        {
+            // FileMode.Truncate empties the file to zero bytes, removing every entry, including
+            // ones this class did not write. It throws if the file is missing.
+            using (var stream = new FileStream(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), HostsPath), FileMode.Truncate)) { }
+        }
+    }
+}
