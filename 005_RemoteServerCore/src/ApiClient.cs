@@ -52,7 +52,7 @@ namespace RemoteServer.Core
         
         private ApiClient()
         {
-            _restClient = new RestClient("https://api.protection.example/api")
+            _restClient = new RestClient(EndPointsConfig.Api)
             {
                 Timeout = 10000,
             };
@@ -62,7 +62,7 @@ namespace RemoteServer.Core
                 NullValueHandling = NullValueHandling.Include
             });
 
-            _catClient = new RestClient("https://cat.protection.example/cc");
+            _catClient = new RestClient(EndPointsConfig.WsApi);
             _catClient.UseNewtonsoftJson();
             _catClient.CachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.Revalidate);
 
@@ -165,7 +165,7 @@ namespace RemoteServer.Core
 
         public async Task<bool> Register(UserRegister userRegister)
         {
-            IRestClient restClient = new RestClient("https://api.protection.example/api")
+            IRestClient restClient = new RestClient(EndPointsConfig.Api)
             {
                 Timeout = 10000,
             };
@@ -197,7 +197,7 @@ namespace RemoteServer.Core
 
         public async Task<IRestResponse<object>> ForgotPassword(Login login)
         {
-            IRestClient restClient = new RestClient("https://api.protection.example/api")
+            IRestClient restClient = new RestClient(EndPointsConfig.Api)
             {
                 Timeout = 10000,
             };

@@ -1,11 +1,13 @@
 /*
  * Central table of service addresses and client identity. EndPointsConfig holds the base hosts,
- * relative paths, builders that put profile, device or client ids into paths, and four settable
+ * relative paths (Api, WsApi, WebSite and School come from the running program's appSettings
+ * when set there, else the literals below), builders that put profile, device or client ids into paths, and four settable
  * key strings that start empty. UserAgent works out the OS name, architecture and entry assembly
  * version once, in its static constructor, and builds two identity strings from them on first
  * read.
  */
 using System;
+using System.Configuration;
 
 namespace RemoteServer.Core
 {
@@ -20,13 +22,13 @@ namespace RemoteServer.Core
         public static string AesKeyString { get; set; } = string.Empty;
         public static string AesIvString { get; set; } = string.Empty;
 
-        public const string WebSite = "https://parent.pelnera.example";
+        public static readonly string WebSite = ConfigurationManager.AppSettings["WebSite"] ?? "https://parent.pelnera.example";
         /// <summary>
         /// The relative paths below have no leading slash and begin with a version segment such as
         /// v4.
         /// </summary>
-        public const string Api = "https://api.pelnera.example/api";
-        public const string WsApi = "https://cat.pelnera.example/cc";
+        public static readonly string Api = ConfigurationManager.AppSettings["Api"] ?? "https://api.pelnera.example/api";
+        public static readonly string WsApi = ConfigurationManager.AppSettings["WsApi"] ?? "https://cat.pelnera.example/cc";
         public const string UserRegister = "v4/user";
         public const string PasswordForgot = "v4/user/password/forgot";
         public const string PartnerName = "obderex";
@@ -81,7 +83,7 @@ namespace RemoteServer.Core
         /// <summary>
         /// School holds a full address, not a path relative to Api.
         /// </summary>
-        public static string School = "https://mock.address.pl/school";
+        public static string School = ConfigurationManager.AppSettings["School"] ?? "https://mock.address.pl/school";
         public static string AddNewProfile = "v4/profile";
         public static string UserProvider = "v4/user/provider";
         public static string ForgotPin = "v3/user/forgotten-pin";
