@@ -132,7 +132,7 @@ namespace ParentalControl.ViewModels
 
         private void CreateNewProfileAndAddToList(List<Child> children)
         {
-            var childNewProfile = new Child(LocalizationManager.Instance.GetValue("CommonAddNewProfile"))
+            var childNewProfile = new Child(LocalizationManager.Instance.GetValue("CommonAddNewProfile"), null, null, null, null)
             {
                 additionalDescription = LocalizationManager.Instance.GetValue("CommonAddNewProfile"),
                 additionalInfo = string.Empty,

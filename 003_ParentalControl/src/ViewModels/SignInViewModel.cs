@@ -368,7 +368,7 @@ namespace ParentalControl.ViewModels
 
         private void CloseWindow()
         {
-            foreach (Window window in Application.Current.Windows)
+            foreach (Window window in System.Windows.Application.Current.Windows)
             {
                 if (window.DataContext == this)
                 {

@@ -406,7 +406,7 @@ namespace ParentalControl.ViewModels
         /// </summary>
         private void CloseWindow()
         {
-            foreach (Window window in Application.Current.Windows)
+            foreach (Window window in System.Windows.Application.Current.Windows)
             {
                 if (window.DataContext == this)
                 {

@@ -102,7 +102,7 @@ namespace ParentalControl.Views.SocialMedia
             const string facebookCookie = "c_user=; expires={0:R}; path=/; domain=.facebook.com";
             string cookieString;
             cookieString = string.Format(facebookCookie, DateTime.UtcNow.AddDays(-1).ToString("R"));
-            Application.SetCookie(new Uri("https://www.facebook.com"), cookieString);
+            System.Windows.Application.SetCookie(new Uri("https://www.facebook.com"), cookieString);
         }
         /// <summary>
         /// Cancels navigation to the path "/r.php" and tells the user to create the account on the
