@@ -52,11 +52,11 @@ namespace NetworkFilter
         {
             var configKetsLoaded = await Config.SetConfigKeys();
             var appContext = AppContext.Instance;
-            string currentSid = appContext.FirstOrDefault(AppContext.CurrentSid).Sid;
-            LocalUser = appContext.FindAll(AppContext.LocalUsers).FirstOrDefault(u => u.Sid == currentSid && u.IsAtSchool == RemoteState.IsAtSchool);
-            _user = appContext.FindAll(AppContext.Users).FirstOrDefault(u => u.IsAtSchool == RemoteState.IsAtSchool);
-            var filter = appContext.FindAll(AppContext.Filter).FirstOrDefault();
-            var safeSearch = appContext.FindAll(AppContext.SafeSearch).FirstOrDefault();
+            string currentSid = appContext.FirstOrDefault<CurrentUser>(AppContext.CurrentSid).Sid;
+            LocalUser = appContext.FindAll<LocalUser>(AppContext.LocalUsers).FirstOrDefault(u => u.Sid == currentSid && u.IsAtSchool == RemoteState.IsAtSchool);
+            _user = appContext.FindAll<User>(AppContext.Users).FirstOrDefault(u => u.IsAtSchool == RemoteState.IsAtSchool);
+            var filter = appContext.FindAll<Repository.Model.Filter>(AppContext.Filter).FirstOrDefault();
+            var safeSearch = appContext.FindAll<Repository.Model.SafeSearch>(AppContext.SafeSearch).FirstOrDefault();
             if (filter == null)
             {
                 appContext.Add(new Repository.Model.Filter(true), AppContext.Filter);
@@ -99,8 +99,8 @@ namespace NetworkFilter
             if (SafeSearch.Instance.EnabledSafeSearch)
             {
                 var appContext = AppContext.Instance;
-                string currentSid = appContext.FirstOrDefault(AppContext.CurrentSid).Sid;
-                LocalUser = appContext.FindAll(AppContext.LocalUsers).FirstOrDefault(u => u.Sid == currentSid && u.IsAtSchool == RemoteState.IsAtSchool);
+                string currentSid = appContext.FirstOrDefault<CurrentUser>(AppContext.CurrentSid).Sid;
+                LocalUser = appContext.FindAll<LocalUser>(AppContext.LocalUsers).FirstOrDefault(u => u.Sid == currentSid && u.IsAtSchool == RemoteState.IsAtSchool);
 
                 ProgramManager.Instance.AllowAll();
                 ProgramManager.Instance.BlockNotAllowed(LocalUser?.ChildUuid);
@@ -133,7 +133,7 @@ namespace NetworkFilter
 
             if (_blackListCache.Contains(uri))
             {
-                e.Ok(body: _blackListCache.Response);
+                e.Ok(_blackListCache.Response);
                 return true;
             }
             return false;
@@ -157,7 +157,7 @@ namespace NetworkFilter
         public void Filter_UriValidationFull(Uri uri, SessionEventArgs e)
         {
             SiteCategory response = ValidateUrlAsync(uri, LocalUser?.ChildUuid).Result;
-            if (response?.ValidationState == ValidationState.Accepted || response?.ValidationState == ValidationState.WhiteListed)
+            if (response?.ValidationState == ValidationState.Allowed || response?.ValidationState == ValidationState.WhiteListed)
             {
                 lock (_whiteListCache)
                 {
@@ -193,7 +193,7 @@ namespace NetworkFilter
             {
                 return new SiteCategory(ValidationState.Invalid);
             }
-            var request = GetRequest(HttpMethod.Get, RequestUri("https://cat-filter.example/cc"), new Dictionary<string, string>
+            var request = GetRequest(HttpMethod.Get, RequestUri(EndPointsConfig.WsApi), new Dictionary<string, string>
             {
                 ["Connection"] = "Keep-Alive",
                 ["UserAction"] = "1",

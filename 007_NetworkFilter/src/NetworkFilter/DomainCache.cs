@@ -1,7 +1,6 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
 using System.Timers;
-using Titanium.Web.Proxy.Http.Responses;
 
 namespace NetworkFilter
 {

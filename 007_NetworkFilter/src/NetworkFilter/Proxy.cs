@@ -347,10 +347,10 @@ namespace NetworkFilter
                         return;
                     }
 
-                    if (e.HttpClient.Request.RequestUri.AbsoluteUri.Contains("https://parent.filter-service.example") ||
+                    if (e.HttpClient.Request.RequestUri.AbsoluteUri.Contains(RemoteServer.Core.EndPointsConfig.WebSite) ||
                         e.HttpClient.Request.RequestUri.AbsoluteUri.Contains(
-                            "https://api.filter-service.example/api") ||
-                        e.HttpClient.Request.RequestUri.AbsoluteUri.Contains("https://cat.filter-service.example/cc"))
+                            RemoteServer.Core.EndPointsConfig.Api) ||
+                        e.HttpClient.Request.RequestUri.AbsoluteUri.Contains(RemoteServer.Core.EndPointsConfig.WsApi))
                     {
                         return;
                     }
