@@ -1,8 +1,8 @@
 /*
- * Central table of service addresses and client identity. EndPointsConfig holds the base hosts,
- * relative paths (Api, WsApi, WebSite and School come from the running program's appSettings
- * when set there, else the literals below), builders that put profile, device or client ids into paths, and four settable
- * key strings that start empty. UserAgent works out the OS name, architecture and entry assembly
+ * Central table of service addresses and client identity. EndPointsConfig holds the base hosts
+ * (Api, WsApi, WebSite and School come from the running program's appSettings, else the literals
+ * below), relative paths, builders that put profile, device or client ids into paths, and four
+ * settable key strings that start empty. UserAgent works out the OS name, architecture and entry assembly
  * version once, in its static constructor, and builds two identity strings from them on first
  * read.
  */
