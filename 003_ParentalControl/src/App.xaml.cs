@@ -27,7 +27,13 @@ namespace ParentalControl
             PreventCloseTaskManager.Init();
             if (SignalSender.Instance.GetUser(RemoteState.IsAtSchool) == null)
             {
-                new SignInWindow().Show();
+                // SignInWindow closes itself in its constructor when it opens ChooseLanguageWindow
+                // in its place (first start); that window then opens the next SignInWindow.
+                var signInWindow = new SignInWindow();
+                if (!SignInWindow.IsClosed)
+                {
+                    signInWindow.Show();
+                }
             }
             else
             {
