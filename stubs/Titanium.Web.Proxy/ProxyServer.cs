@@ -30,8 +30,8 @@ namespace Titanium.Web.Proxy
             bool machineTrustRootCertificate, bool trustRootCertificateAsAdmin) { }
 
         public Action<Exception> ExceptionFunc { get; set; }
-        public bool ReuseSocket { get; set; } = true;
         // Kept but unused: the stand-in connects straight to the origin, one request per connection, unpooled.
+        public bool ReuseSocket { get; set; }
         public int TcpTimeWaitSeconds { get; set; }
         public int ConnectionTimeOutSeconds { get; set; }
         public bool EnableConnectionPool { get; set; }
@@ -51,7 +51,8 @@ namespace Titanium.Web.Proxy
             foreach (var endPoint in _endPoints)
             {
                 var listener = new TcpListener(endPoint.IpAddress, endPoint.Port);
-                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, ReuseSocket);
+                // Elsewhere than on Windows, the port would stay taken while the last run's connections are in TIME_WAIT.
+                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, Environment.OSVersion.Platform != PlatformID.Win32NT);
                 listener.Start();
                 _listeners.Add(listener);
                 Task.Run(() => AcceptAsync(listener, endPoint));
