@@ -609,9 +609,9 @@ namespace RemoteServer.Core
             return await RefreshTokenIfNeeded<string>(restRequest);
         }
         
-        public async Task<IRestResponse<string>> AddDeviceConfig(DeviceConfig deviceConfig, string localAccountSid)
+        public async Task<IRestResponse<string>> AddDeviceConfig(DeviceConfig deviceConfig, string deviceUuid)
         {
-            var restRequest = new RestRequest(EndPointsConfig.DeviceConfig(SystemInformation.Device.GetDeviceUuid(localAccountSid).ToString()), Method.POST);
+            var restRequest = new RestRequest(EndPointsConfig.DeviceConfig(deviceUuid), Method.POST);
             restRequest = SetRequestHeaders(restRequest);
             restRequest.AddJsonBody(deviceConfig, "application/json");
             return await RefreshTokenIfNeeded<string>(restRequest);

@@ -24,13 +24,11 @@ using RemoteServer.Core.Model;
 using System.Security.Principal;
 using System.Collections.Generic;
 using NetworkFilter;
-using RemoteServer.Core.Constants;
 using WatsonTcp;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Diagnostics;
 using System.Collections.Concurrent;
-using RemoteServer.Core.Extensions;
 
 namespace BackgroundService
 {
@@ -173,7 +171,7 @@ namespace BackgroundService
                             var currentPinValue = AppContext.Instance.FirstOrDefault<Pin>(AppContext.Pin);
                             if (currentPinValue != null)
                             {
-                                AppContext.Instance.Update(currentPinValue, AppContext.Pin);
+                                AppContext.Instance.Update(new Pin(pinValue, "SHA256", pinValue.Length) { Id = currentPinValue.Id }, AppContext.Pin);
                             }
                             else
                             {
@@ -200,7 +198,7 @@ namespace BackgroundService
                     var tokenResult = _apiClient.GetSchoolKidToken(Device.GetDeviceUuid(sid).ToString(), deviceUuid);
                     if (tokenResult.Result.StatusCode == HttpStatusCode.OK)
                     {
-                        return tokenResult.Result?.Data;
+                        return JsonConvert.SerializeObject(tokenResult.Result?.Data);
                     }
 
                     return null;
@@ -208,7 +206,7 @@ namespace BackgroundService
                 case "GetUser":
                     bool atSchool = JsonConvert.DeserializeObject<bool>(data);
                     var currentUser = AppContext.Instance.FindAll<User>(AppContext.Users)
-                        .FirstOrDefault(s => s.AtSchool == atSchool);
+                        .FirstOrDefault(s => s.IsAtSchool == atSchool);
 
                     return JsonConvert.SerializeObject(currentUser);
 
@@ -243,7 +241,7 @@ namespace BackgroundService
                                 var currentPin = AppContext.Instance.FirstOrDefault<Pin>(AppContext.Pin);
                                 if (currentPin != null)
                                 {
-                                    AppContext.Instance.Update(currentPin, AppContext.Pin);
+                                    AppContext.Instance.Update(new Pin(pinV, "SHA256", pinV.Length) { Id = currentPin.Id }, AppContext.Pin);
                                 }
                                 else
                                 {
@@ -461,7 +459,7 @@ namespace BackgroundService
                     return AppContext.Instance.FindAll<DeviceAtSchoolStatus>(AppContext.DeviceAtSchoolStatus).Any().ToString();
 
                 case "ChangedSchool":
-                    return JsonConvert.SerializeObject(ApiClient.Instance.ChangedSchool());
+                    return JsonConvert.SerializeObject(ApiClient.Instance.ChangedSchool().Result.Data);
 
                 case "SetToken":
                     string nToken = JsonConvert.DeserializeObject<string>(data);
@@ -528,8 +526,8 @@ namespace BackgroundService
                 case "SetRequests":
                     var reqData = JsonConvert.DeserializeObject<(string RequestUuId, bool Status)>(data);
                     return (_apiClient.SetRequest(reqData.RequestUuId, reqData.Status).Result)
-                        ? false.ToString()
-                        : true.ToString();
+                        ? true.ToString()
+                        : false.ToString();
 
                 case "RefreshApp":
                     NetworkFilter.CatClient.Instance.RefreshBlockedAllowsApps();

@@ -9,9 +9,12 @@ namespace RemoteServer.Core.Model
     [Serializable]
     public class Pin
     {
+        public int Id { get; set; }
         public string pin_hash { get; set; }
         public string pin_hash_type { get; set; }
         public int pin_length { get; set; }
+
+        public Pin() { }
 
         public Pin(string pinHash, string pinHashType, int pinLength)
         {
