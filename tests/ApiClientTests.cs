@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Numerics;
 using System.Threading.Tasks;
+using RemoteServer.Algorithms;
 using RemoteServer.Core;
 using RemoteServerStandIn;
 using Xunit;
@@ -25,6 +27,8 @@ namespace Tests
             Assert.Equal(_server.State.api_secret, keys.api_secret);
             Assert.Equal(_server.State.encrypt_key, keys.encrypt_key);
             Assert.Equal(_server.State.encrypt_iv, keys.encrypt_iv);
+            // The exchange's modulus is the 2048-bit group prime.
+            Assert.True(BigInteger.Parse(DiffieHellman.GetConfigRequest("device").device_public) > BigInteger.Pow(2, 2047));
         }
 
         [Fact]
@@ -42,6 +46,12 @@ namespace Tests
             Assert.NotEqual(signIn.Data.token, stored);
             Assert.True(_server.State.tokens[stored].expires > DateTime.UtcNow);
             Assert.True(ApiClient.Instance.NeedRefreshToken);
+
+            // A refresh the server refuses leaves the call's own answer.
+            _server.ExpireTokens();
+            lock (_server.State)
+                _server.State.refresh_tokens.Clear();
+            Assert.Equal(HttpStatusCode.Unauthorized, (await ApiClient.Instance.GetChildren()).StatusCode);
         }
     }
 }

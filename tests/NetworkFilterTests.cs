@@ -47,7 +47,7 @@ namespace Tests
             AppContext.Instance.Add(new CurrentUser(Sid), AppContext.CurrentSid);
             AppContext.Instance.Add(new LocalUser(Sid, profile.uuid), AppContext.LocalUsers);
             Directory.CreateDirectory(Path.GetDirectoryName(HostsFile));
-            File.WriteAllText(HostsFile, "");
+            File.WriteAllText(HostsFile, "127.0.0.1 mine.example\n");
             return profile;
         }
 
@@ -100,7 +100,7 @@ namespace Tests
 
             AppContext.Instance.DeleteAll<LocalUser>(AppContext.LocalUsers);
             await CatClient.Instance.InitOrRefreshSettings();
-            Assert.Equal(0, new FileInfo(HostsFile).Length);
+            Assert.Equal(new[] { "127.0.0.1 mine.example" }, File.ReadAllLines(HostsFile));
         }
 
         [Fact]

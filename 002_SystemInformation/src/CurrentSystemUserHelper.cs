@@ -8,10 +8,15 @@ namespace SystemInformation
     {
         public static string GetSid()
         {
-            var scope = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
-            return new NTAccount(scope.Get().Cast<ManagementBaseObject>().First()["UserName"] as string)
-                 .Translate(typeof(SecurityIdentifier))
-                 .ToString();
+            using (var scope = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem"))
+            using (var users = scope.Get())
+            {
+                // No interactive user (a service start, a remote session): no SID.
+                var userName = users.Cast<ManagementBaseObject>().First()["UserName"] as string;
+                return userName == null ? null : new NTAccount(userName)
+                     .Translate(typeof(SecurityIdentifier))
+                     .ToString();
+            }
         }
     }
 }

@@ -113,23 +113,29 @@ namespace SystemInformation
 
                 NetworkApi.LOCALGROUP_MEMBERS_INFO_2[] memberInfo = new NetworkApi.LOCALGROUP_MEMBERS_INFO_2[entriesRead];
                 IntPtr tempBufPtr = bufPtr;
-                for (int i = 0; i < entriesRead; i++)
+                try
                 {
-                    memberInfo[i] = (NetworkApi.LOCALGROUP_MEMBERS_INFO_2)Marshal.PtrToStructure(tempBufPtr, typeof(NetworkApi.LOCALGROUP_MEMBERS_INFO_2));
-                    tempBufPtr += Marshal.SizeOf(typeof(NetworkApi.LOCALGROUP_MEMBERS_INFO_2));
-                    if (memberInfo[i].lgrmi2_domainandname.ToLower().StartsWith(AzureAdName.ToLower()) ||
-                        memberInfo[i].lgrmi2_domainandname.ToLower().StartsWith(LocalDomainName.ToLower()))
+                    for (int i = 0; i < entriesRead; i++)
                     {
-                        SecurityIdentifier sid = (SecurityIdentifier)(new NTAccount(memberInfo[i].lgrmi2_domainandname)).Translate(typeof(SecurityIdentifier));
-                        LocalAccount account = new LocalAccount
+                        memberInfo[i] = (NetworkApi.LOCALGROUP_MEMBERS_INFO_2)Marshal.PtrToStructure(tempBufPtr, typeof(NetworkApi.LOCALGROUP_MEMBERS_INFO_2));
+                        tempBufPtr += Marshal.SizeOf(typeof(NetworkApi.LOCALGROUP_MEMBERS_INFO_2));
+                        if (memberInfo[i].lgrmi2_domainandname.ToLower().StartsWith(AzureAdName.ToLower()) ||
+                            memberInfo[i].lgrmi2_domainandname.ToLower().StartsWith(LocalDomainName.ToLower()))
                         {
-                            Name = memberInfo[i].lgrmi2_domainandname.Split('\\').Last(),
-                            Sid = sid.ToString()
-                        };
-                        accounts.Add(account);
+                            SecurityIdentifier sid = (SecurityIdentifier)(new NTAccount(memberInfo[i].lgrmi2_domainandname)).Translate(typeof(SecurityIdentifier));
+                            LocalAccount account = new LocalAccount
+                            {
+                                Name = memberInfo[i].lgrmi2_domainandname.Split('\\').Last(),
+                                Sid = sid.ToString()
+                            };
+                            accounts.Add(account);
+                        }
                     }
                 }
-                NetworkApi.NetApiBufferFree(bufPtr);
+                finally
+                {
+                    NetworkApi.NetApiBufferFree(bufPtr);
+                }
                 return accounts;
             }
             return new List<LocalAccount>();

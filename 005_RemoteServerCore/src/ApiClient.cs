@@ -29,8 +29,6 @@ namespace RemoteServer.Core
         private Timer _timerBattery;
         private Timer _timerIntervalSettings;
         private int _threadSafeBoolBackValueNeedRefreshToken;
-        private RestRequest _categorizeRequest;
-        private RestRequest _categorizeInjectScreenRequest;
         private int _batteryIntervalInSeconds = 1800;
 
         static ApiClient() { Instance = new ApiClient(); }
@@ -65,12 +63,6 @@ namespace RemoteServer.Core
             _catClient = new RestClient(EndPointsConfig.WsApi);
             _catClient.UseNewtonsoftJson();
             _catClient.CachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.Revalidate);
-
-            _categorizeRequest = new RestRequest(Method.GET);
-            _categorizeRequest.AddHeaders(GetStaticCategorizeHeaders());
-
-            _categorizeInjectScreenRequest = new RestRequest(EndPointsConfig.Block, Method.GET);
-            _categorizeInjectScreenRequest.AddHeaders(GetStaticInjectionScreenHeaders());
 
             var user = AppContext.Instance.FindAll<Repository.Model.User>(AppContext.Users).FirstOrDefault(u => u.IsAtSchool == RemoteState.IsAtSchool);
             SetTimers();
@@ -133,13 +125,13 @@ namespace RemoteServer.Core
             }
         }
 
-        public void CheckConfigKeysAndRefreshIsNeeded()
+        public async Task CheckConfigKeysAndRefreshIsNeeded()
         {
             if (string.IsNullOrEmpty(EndPointsConfig.WsKey) ||
                 string.IsNullOrEmpty(EndPointsConfig.WsSecret) ||
                 string.IsNullOrEmpty(EndPointsConfig.AesIvString) ||
                 string.IsNullOrEmpty(EndPointsConfig.AesKeyString))
-                SetConfigKeys();
+                await SetConfigKeys();
         }
 
         public async Task SetConfigKeys()
@@ -155,7 +147,7 @@ namespace RemoteServer.Core
 
         public async Task<bool> VerifyLogin(string email)
         {
-            CheckConfigKeysAndRefreshIsNeeded();
+            await CheckConfigKeysAndRefreshIsNeeded();
             var request = new RestRequest(EndPointsConfig.VerifyLogin, Method.GET);
             request.AddParameter("login", email, ParameterType.QueryString);
             AddOrUpdateRegisterForgotPasswordHeaders(request);
@@ -182,7 +174,7 @@ namespace RemoteServer.Core
                 userRegister.lang = culture.TwoLetterISOLanguageName;
             }
 
-            CheckConfigKeysAndRefreshIsNeeded();
+            await CheckConfigKeysAndRefreshIsNeeded();
             var request = new RestRequest("v4/user");
             request.Method = Method.POST;
             AddOrUpdateRegisterForgotPasswordHeaders(request);
@@ -207,7 +199,7 @@ namespace RemoteServer.Core
                 NullValueHandling = NullValueHandling.Include
             });
 
-            CheckConfigKeysAndRefreshIsNeeded();
+            await CheckConfigKeysAndRefreshIsNeeded();
             var request = new RestRequest("v4/user/password/forgot", Method.POST);
             var parametes = new
             {
@@ -262,7 +254,7 @@ namespace RemoteServer.Core
 
         public async Task<IRestResponse<TokenJWT>> Authenticate(string username, string password)
         {
-            CheckConfigKeysAndRefreshIsNeeded();
+            await CheckConfigKeysAndRefreshIsNeeded();
             var restRequest = new RestRequest("v4/jwt/token")
             {
                 Method = Method.POST,
@@ -287,7 +279,7 @@ namespace RemoteServer.Core
 
         private async Task<IRestResponse<T>> RefreshTokenIfNeeded<T>(IRestRequest restRequest)
         {
-            CheckConfigKeysAndRefreshIsNeeded();
+            await CheckConfigKeysAndRefreshIsNeeded();
             var response = await _restClient.ExecuteAsync<T>(restRequest);
             if (response.StatusCode != HttpStatusCode.Unauthorized)
                 return response;
@@ -297,11 +289,13 @@ namespace RemoteServer.Core
             if (user?.RefreshToken == null)
                 return response;
 
-            var newToken = RefreshToken(user.RefreshToken);
-            _restClient.Authenticator = new JwtAuthenticator(newToken.Result.Data.token);
+            var newToken = await RefreshToken(user.RefreshToken);
+            if (!newToken.IsSuccessful)
+                return response;
+            _restClient.Authenticator = new JwtAuthenticator(newToken.Data.token);
             _restClient.PreAuthenticate = true;
 
-            user.Token = newToken.Result.Data.token;
+            user.Token = newToken.Data.token;
             dbContext.Update(user, AppContext.Users);
 
             NeedRefreshToken = true;
@@ -312,7 +306,7 @@ namespace RemoteServer.Core
 
         private async Task<IRestResponse<TokenJWT>> RefreshToken(string refreshToken)
         {
-            CheckConfigKeysAndRefreshIsNeeded();
+            await CheckConfigKeysAndRefreshIsNeeded();
             var restRequest = new RestRequest("v4/jwt/refresh", Method.POST)
             {
                 RequestFormat = DataFormat.Json
@@ -416,15 +410,19 @@ namespace RemoteServer.Core
 
         public async Task<IRestResponse> ValidateUrl(Uri uri, string childUuid)
         {
-            _categorizeRequest = SetCategorizeRequestHeaders(_categorizeRequest, uri, childUuid);
-            return await _catClient.ExecuteAsync(_categorizeRequest);
+            var categorizeRequest = new RestRequest(Method.GET);
+            categorizeRequest.AddHeaders(GetStaticCategorizeHeaders());
+            categorizeRequest = SetCategorizeRequestHeaders(categorizeRequest, uri, childUuid);
+            return await _catClient.ExecuteAsync(categorizeRequest);
         }
 
         public async Task<string> GetLockScreenHtml(Uri uri, string childUuid, int validationState)
         {
-            _categorizeInjectScreenRequest = SetCategorizeInjectScreenHeaders(_categorizeInjectScreenRequest, uri,
+            var categorizeInjectScreenRequest = new RestRequest(EndPointsConfig.Block, Method.GET);
+            categorizeInjectScreenRequest.AddHeaders(GetStaticInjectionScreenHeaders());
+            categorizeInjectScreenRequest = SetCategorizeInjectScreenHeaders(categorizeInjectScreenRequest, uri,
                 childUuid, validationState);
-            var response = await _restClient.ExecuteAsync<string>(_categorizeInjectScreenRequest);
+            var response = await _restClient.ExecuteAsync<string>(categorizeInjectScreenRequest);
             if (response.StatusCode == HttpStatusCode.OK)
             {
                 string html = response.Content;

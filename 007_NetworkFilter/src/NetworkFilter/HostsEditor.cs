@@ -1,6 +1,7 @@
 using Logger;
 using System;
 using System.IO;
+using System.Linq;
 
 namespace NetworkFilter
 {
@@ -30,9 +31,11 @@ namespace NetworkFilter
 
         public static void Clean()
         {
-            // FileMode.Truncate empties the file to zero bytes, removing every entry, including
-            // ones this class did not write. It throws if the file is missing.
-            using (var stream = new FileStream(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), HostsPath), FileMode.Truncate)) { }
+            // Removes the lines Add wrote and the blank lines left at the end; every other entry stays.
+            // It throws if the file is missing.
+            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), HostsPath);
+            var added = Hosts.GetHosts();
+            File.WriteAllText(path, string.Join(Environment.NewLine, File.ReadAllLines(path).Where(line => !added.Contains(line))).TrimEnd() + Environment.NewLine);
         }
     }
 }

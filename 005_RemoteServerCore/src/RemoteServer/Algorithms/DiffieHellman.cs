@@ -1,6 +1,7 @@
 using RemoteServer.Core;
 using RemoteServer.Core.Model;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Numerics;
@@ -13,8 +14,9 @@ namespace RemoteServer.Algorithms
     public static class DiffieHellman
     {
         private static readonly RNGCryptoServiceProvider Random = new RNGCryptoServiceProvider();
-        private static readonly BigInteger DevicePrivateKey = RandomInRangeFromZeroToPositive(Random, BigInteger.Parse(uint.MaxValue.ToString()));
-        private static readonly BigInteger DevicePublicKey = RandomInRangeFromZeroToPositive(Random, BigInteger.Parse(uint.MaxValue.ToString()));
+        private static readonly BigInteger DevicePrivateKey = RandomInRangeFromZeroToPositive(Random, BigInteger.Pow(2, 256));
+        // The modulus: the 2048-bit MODP group prime (RFC 3526, group 14).
+        private static readonly BigInteger DevicePublicKey = BigInteger.Parse("0FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F14374FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7EDEE386BFB5A899FA5AE9F24117C4B1FE649286651ECE45B3DC2007CB8A163BF0598DA48361C55D39A69163FA8FD24CF5F83655D23DCA3AD961C62F356208552BB9ED529077096966D670C354E4ABC9804F1746C08CA18217C32905E462E36CE3BE39E772C180E86039B2783A2EC07A28FB5C55DF06F4C52C9DE2BCBF6955817183995497CEA956AE515D2261898FA051015728E5A8AACAA68FFFFFFFFFFFFFFFF", NumberStyles.HexNumber);
 
         public static byte[] SenderPublicKey;
         public static byte[] ReceiverPublicKey;
@@ -127,7 +129,7 @@ namespace RemoteServer.Algorithms
         
         public static string DecryptAes(string key1, string key2, string text)
         {
-            var rDelAesCryptoProvider = new AesCryptoServiceProvider();
+            using var rDelAesCryptoProvider = new AesCryptoServiceProvider();
             rDelAesCryptoProvider.IV = Encoding.UTF8.GetBytes(key2.Take(16).ToArray());
             rDelAesCryptoProvider.Key = Encoding.UTF8.GetBytes(key1.Take(16).ToArray());
             rDelAesCryptoProvider.Mode = CipherMode.CBC;
