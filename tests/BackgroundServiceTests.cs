@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -123,15 +124,37 @@ namespace Tests
                 account.pin = "98765";
 
             var online = Act<Pin>("GetPin");
-            Assert.Equal(string.Concat(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("98765")).Select(b => b.ToString("x2"))), online.pin_hash);
+            Assert.Equal(Hash("98765"), online.pin_hash);
+            SignOut();
+            var offline = Act<Pin>("GetPin");
+            Assert.Equal(online.pin_hash, offline.pin_hash);
+            Assert.Equal(online.pin_length, offline.pin_length);
+
+            // Signing in stores the server's PIN over the stored one.
+            lock (_server.State)
+                account.pin = "4321";
+            Assert.Equal("True", Act("Authenticate", new SignInUser(account.login, "secret")));
+            SignOut();
+            Assert.Equal(Hash("4321"), Act<Pin>("GetPin").pin_hash);
+        }
+
+        private static string Hash(string pin) => string.Concat(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(pin)).Select(b => b.ToString("x2")));
+
+        private void SignOut()
+        {
             lock (_server.State)
             {
                 _server.State.tokens.Clear();
                 _server.State.refresh_tokens.Clear();
             }
-            var offline = Act<Pin>("GetPin");
-            Assert.Equal(online.pin_hash, offline.pin_hash);
-            Assert.Equal(online.pin_length, offline.pin_length);
+        }
+
+        [Fact]
+        public void TheCertificateIsSavedUnderTheGivenNameThatItGivesBack()
+        {
+            var pfx = Path.Combine(Folder, "other.pfx");
+            Assert.Equal(pfx, new BackgroundService.Ssl.CertGenerator().CreateAndAddToStore(StoreName.My, "other", pfx, Path.Combine(Folder, "other.cer"), X509KeyStorageFlags.Exportable));
+            Assert.True(File.Exists(pfx));
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace BackgroundService
                     Thread.Sleep(500);
                     tryCount++;
                 }
-                if (tryCount != 30) 
+                if (File.Exists(fullPath)) 
                 {
                     exists = true;
                 }

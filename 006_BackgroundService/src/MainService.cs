@@ -23,6 +23,7 @@ namespace BackgroundService
             catch (Exception e)
             {
                 Log.Instance.Fatal(e.Message);
+                throw;
             }
         }
 

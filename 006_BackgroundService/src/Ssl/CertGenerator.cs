@@ -34,7 +34,7 @@ namespace BackgroundService.Ssl
             var cert = CreateSelfSignedCertificate(subjectName, keyStorageFlags);
             // Save returns outputCerName, so the store receives the text certificate, which
             // carries no private key.
-            return AddToStore(storeName, Save(cert, inputPfxName, outputCerName));
+            return AddToStore(storeName, Save(cert, inputPfxName, outputCerName), inputPfxName);
         }
 
         private X509Certificate2 CreateSelfSignedCertificate(string subjectName,
@@ -120,7 +120,7 @@ namespace BackgroundService.Ssl
             return outputCerName;
         }
 
-        private string AddToStore(StoreName storeName, string file)
+        private string AddToStore(StoreName storeName, string file, string pfxName)
         {
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             // Any failure while opening the store or adding the certificate is logged as fatal
@@ -138,7 +138,7 @@ namespace BackgroundService.Ssl
                Log.Instance.Fatal(e.StackTrace);
             }
 
-            return "server.pfx";
+            return pfxName;
         }
     }
 }
