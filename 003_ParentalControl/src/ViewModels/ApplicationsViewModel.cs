@@ -1,4 +1,5 @@
 using BackgroundService;
+using Logger;
 using ParentalControl.Command;
 using ParentalControl.Resources;
 using ParentalControl.Views.Base;
@@ -208,9 +209,16 @@ namespace ParentalControl.ViewModels
         {
             Loading = Visibility.Visible;
             Show = Visibility.Collapsed;
-            foreach (var app in _changedApplications)
+            try
             {
-                await SignalSender.Instance.UpdateApplication(new Tuple<string, Application>(_child.uuid, app));
+                foreach (var app in _changedApplications)
+                {
+                    await SignalSender.Instance.UpdateApplication(new Tuple<string, Application>(_child.uuid, app));
+                }
+            }
+            catch (Exception e)
+            {
+                Log.Instance.Debug(e.StackTrace);
             }
             Loading = Visibility.Hidden;
             Show = Visibility.Visible;

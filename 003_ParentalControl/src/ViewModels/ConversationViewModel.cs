@@ -316,6 +316,7 @@ namespace ParentalControl.ViewModels
             catch (Exception e)
             {
                 Log.Instance.Fatal(e.StackTrace);
+                Loading = Visibility.Collapsed;
                 return false;
             }
         }
@@ -398,8 +399,9 @@ namespace ParentalControl.ViewModels
                         Loading = Visibility.Collapsed;
                         return;
                     }
-                    var result = await SignalSender.Instance.GetCurrentConversation((_client.client_id, _currentConversationId, ++_page));
+                    var result = await SignalSender.Instance.GetCurrentConversation((_client.client_id, _currentConversationId, _page + 1));
                     var listOfMessages = result.messages.ToList();
+                    _page++;
                     IsMore = result.is_more;
                     foreach (var message in listOfMessages)
                     {
@@ -417,6 +419,7 @@ namespace ParentalControl.ViewModels
             catch (Exception e)
             {
                 Log.Instance.Fatal(e.StackTrace);
+                Loading = Visibility.Collapsed;
             }
         }
     }

@@ -117,11 +117,13 @@ namespace ParentalControl.ViewModels
                 }
                 else
                 {
+                    ForgotPasswordError = Visibility.Collapsed;
                     ErrorSend = Visibility.Visible;
                 }
             }
             else
             {
+                ErrorSend = Visibility.Collapsed;
                 ForgotPasswordError = Visibility.Visible;
             }
 

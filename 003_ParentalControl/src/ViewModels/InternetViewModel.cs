@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using ParentalControl.Command;
 using ParentalControl.Localization;
 using ParentalControl.Views.Base;
+using Logger;
 using RemoteServer.Core;
 using RemoteServer.Core.Model;
 
@@ -148,6 +149,11 @@ namespace ParentalControl.ViewModels
             CategoriesList = _categoriesList ?? new ObservableCollection<Category>();
             Urls = _urls ?? new ObservableCollection<UrlItem>();
             Loading = Visibility.Hidden;
+            if (runWorkerCompletedEventArgs.Error != null)
+            {
+                Log.Instance.Debug(runWorkerCompletedEventArgs.Error.StackTrace);
+                return;
+            }
             Show = Visibility.Visible;
         }
 
@@ -250,6 +256,8 @@ namespace ParentalControl.ViewModels
 
             if (category == null)
             {
+                Loading = Visibility.Hidden;
+                Show = Visibility.Visible;
                 return;
             }
 

@@ -172,11 +172,18 @@ namespace ParentalControl.ViewModels
 
             var localUser = AllLocalUsers.FirstOrDefault(u =>
                 u.Sid == selectedLocalAccount.Sid && u.ChildUuid == selectedLocalAccount.ChildUuid && u.IsAtSchool == RemoteState.IsAtSchool);
-            await BackgroundService.SignalSender.Instance.DeleteLocalUser(localUser?.Id);
-            await BackgroundService.SignalSender.Instance.RemoveChildFromThisDevice(SystemInformation.Device.GetDeviceUuid(localUser?.Sid).ToString());
-            await BackgroundService.SignalSender.Instance.InitOrRefreshCatSettings();
+            try
+            {
+                await BackgroundService.SignalSender.Instance.DeleteLocalUser(localUser?.Id);
+                await BackgroundService.SignalSender.Instance.RemoveChildFromThisDevice(SystemInformation.Device.GetDeviceUuid(localUser?.Sid).ToString());
+                await BackgroundService.SignalSender.Instance.InitOrRefreshCatSettings();
 
-            OnChangedAddAccessibilityPropertiesToAddButton(sender);
+                OnChangedAddAccessibilityPropertiesToAddButton(sender);
+            }
+            catch (Exception ex)
+            {
+                Log.Instance.Debug(ex.StackTrace);
+            }
 
             App.CloseNotifyIcon();
             App.ShowNotifyIcon();

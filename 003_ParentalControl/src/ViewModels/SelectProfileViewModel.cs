@@ -137,13 +137,17 @@ namespace ParentalControl.ViewModels
                 additionalDescription = LocalizationManager.Instance.GetValue("CommonAddNewProfile"),
                 additionalInfo = string.Empty,
             };
-            Children = new System.Collections.ObjectModel.ObservableCollection<Child>(children)
+            Children = new System.Collections.ObjectModel.ObservableCollection<Child>(children ?? new List<Child>())
             {
                 childNewProfile
             };
-            if (Children == null || Children.Count == 0)
+            if (children == null || children.Count == 0)
             {
                 NoProfiles = Visibility.Visible;
+            }
+            else
+            {
+                NoProfiles = Visibility.Collapsed;
             }
         }
 
@@ -185,9 +189,10 @@ namespace ParentalControl.ViewModels
             }
             await SignalSender.Instance.SetChildToThisDevice(new KidRequest(Device.GetDeviceUuid(_localAccount.Sid).ToString(), Device.Name, selectedChild.uuid, Device.Serial));
 
-            var existLocalUser = localUsers.FirstOrDefault(u => u.Sid == _localAccount.Sid && !string.IsNullOrEmpty(u.ChildUuid));
+            var existLocalUser = localUsers.FirstOrDefault(u => u.Sid == _localAccount.Sid && !string.IsNullOrEmpty(u.ChildUuid) && u != entityLocalUser);
             if (existLocalUser != null)
             {
+                existLocalUser.ChildUuid = selectedChild.uuid;
                 SignalSender.Instance.UpdateLocalUser(existLocalUser);
             }
             else

@@ -50,8 +50,15 @@ namespace ParentalControl.ViewModels
             set
             {
                 var language = SignalSender.Instance.GetLang();
-                language.SelectedLanguage = value.Culture;
-                SignalSender.Instance.UpdateLang(language);
+                if (language == null)
+                {
+                    SignalSender.Instance.AddLang(value.Culture);
+                }
+                else
+                {
+                    language.SelectedLanguage = value.Culture;
+                    SignalSender.Instance.UpdateLang(language);
+                }
 
                 LocalizationManager.Instance.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo(value.Culture);
                 _selectedLanguageItem = value;
@@ -341,8 +348,10 @@ namespace ParentalControl.ViewModels
         {
             try
             {
-                var client = new WebClient();
-                client.DownloadString("http://www.microsoft.com");
+                using (var client = new WebClient())
+                {
+                    client.DownloadString("http://www.microsoft.com");
+                }
             }
             catch (Exception e)
             {

@@ -83,8 +83,10 @@ namespace ParentalControl.Views
             try
             {
                 EnableOpenedWindow(false);
-                var webClient = new WebClient();
-                webClient.DownloadString("http://www.microsoft.com");
+                using (var webClient = new WebClient())
+                {
+                    webClient.DownloadString("http://www.microsoft.com");
+                }
                 EnableOpenedWindow(true);
                 _showed = false;
             }
@@ -121,6 +123,8 @@ namespace ParentalControl.Views
 
         protected override void OnClosing(CancelEventArgs e)
         {
+            IsOpened = false;
+            NetworkChange.NetworkAddressChanged -= AddressChangedCallback;
             if (!_viewModel.SentLink)
             {
                 var signInWindow = new SignInWindow();

@@ -70,6 +70,10 @@ namespace ParentalControl.Views
                 LocalizationManager.Instance.CurrentCulture = CultureInfo.GetCultureInfo(_selectedLang.SelectedLanguage);
                 System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(_selectedLang.SelectedLanguage);
             }
+            else
+            {
+                _selectedLang = new Repository.Model.Lang(LocalizationManager.Instance.CurrentCulture.Name);
+            }
 
             InitializeComponent();
 
@@ -99,8 +103,10 @@ namespace ParentalControl.Views
             try
             {
                 EnableOpenedWindow(false);
-                var webClient = new WebClient();
-                webClient.DownloadString("http://www.microsoft.com");
+                using (var webClient = new WebClient())
+                {
+                    webClient.DownloadString("http://www.microsoft.com");
+                }
                 EnableOpenedWindow(true);
                 _showed = false;
             }
@@ -129,6 +135,7 @@ namespace ParentalControl.Views
         {
             base.OnClosed(e);
             IsOpened = false;
+            NetworkChange.NetworkAddressChanged -= AddressChangedCallback;
         }
 
         private void TabsControl_OnSelectionChanged(object sender, SelectionChangedEventArgs e)

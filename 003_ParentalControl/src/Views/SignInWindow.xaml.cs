@@ -108,8 +108,10 @@ namespace ParentalControl.Views
             try
             {
                 EnableOpenedWindow(false);
-                WebClient client = new WebClient();
-                client.DownloadString("http://www.microsoft.com");
+                using (WebClient client = new WebClient())
+                {
+                    client.DownloadString("http://www.microsoft.com");
+                }
                 EnableOpenedWindow(true);
                 _showed = false;
             }
@@ -128,8 +130,10 @@ namespace ParentalControl.Views
         {
             try
             {
-                WebClient client = new WebClient();
-                client.DownloadString("http://www.microsoft.com");
+                using (WebClient client = new WebClient())
+                {
+                    client.DownloadString("http://www.microsoft.com");
+                }
             }
             catch (Exception e)
             {
@@ -155,6 +159,8 @@ namespace ParentalControl.Views
         {
             base.OnClosed(e);
             IsClosed = true;
+            IsOpened = false;
+            NetworkChange.NetworkAddressChanged -= AddressChangedCallback;
         }
 
         private void Hyperlink_RequestNavigatePolicy(object sender, RequestNavigateEventArgs e)
