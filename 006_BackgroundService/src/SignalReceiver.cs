@@ -63,7 +63,6 @@ namespace BackgroundService
                         _server = new WatsonTcpServer(Utils.GetLocalIpAddress(), 8089, file, new NetworkCredential(string.Empty, CertGenerator.SecureString).Password);
                         _server.Settings.AcceptInvalidCertificates = true;
                         _server.Settings.MutuallyAuthenticate = true;
-                        _server.Settings.AcceptedCertificateThumbprint = new X509Certificate2(file, new NetworkCredential(string.Empty, CertGenerator.SecureString).Password).Thumbprint;
                         _server.Events.ClientConnected += ClientConnected;
                         _server.Events.ClientDisconnected += ClientDisconnected;
                         _server.Events.MessageReceived += MessageReceived;

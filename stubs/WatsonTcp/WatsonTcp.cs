@@ -20,8 +20,6 @@ namespace WatsonTcp
     {
         public bool AcceptInvalidCertificates { get; set; }
         public bool MutuallyAuthenticate { get; set; }
-        /// <summary>When set, the other side must show the certificate of this thumbprint.</summary>
-        public string AcceptedCertificateThumbprint { get; set; }
     }
 
     public class WatsonTcpCallbacks
@@ -109,8 +107,7 @@ namespace WatsonTcp
         }
 
         public static RemoteCertificateValidationCallback Validation(WatsonTcpSettings settings) =>
-            (sender, certificate, chain, errors) => (settings.AcceptInvalidCertificates || errors == SslPolicyErrors.None)
-                && (settings.AcceptedCertificateThumbprint == null || certificate?.GetCertHashString() == settings.AcceptedCertificateThumbprint);
+            (sender, certificate, chain, errors) => settings.AcceptInvalidCertificates || errors == SslPolicyErrors.None;
 
         public void Run(WatsonTcpCallbacks callbacks, Action<byte[]> message, Action closed)
         {
