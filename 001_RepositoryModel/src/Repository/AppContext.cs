@@ -38,21 +38,21 @@ namespace Repository
             }
         }
 
-        public void Add<T>(T type, string tableName)
+        public void Add<T>(T item, string tableName)
         {
             using (var db = new LiteDatabase(_connectionString))
             {
                 var collection = db.GetCollection<T>(tableName);
-                collection.Insert(type);
+                collection.Insert(item);
             }
         }
 
-        public void Update<T>(T type, string tableName)
+        public void Update<T>(T item, string tableName)
         {
             using (var db = new LiteDatabase(_connectionString))
             {
                 var collection = db.GetCollection<T>(tableName);
-                collection.Update(type);
+                collection.Update(item);
             }
         }
 
@@ -65,12 +65,12 @@ namespace Repository
             }
         }
 
-        public void Delete<T>(BsonValue type, string tableName)
+        public void Delete<T>(BsonValue id, string tableName)
         {
             using (var db = new LiteDatabase(_connectionString))
             {
                 var collection = db.GetCollection<T>(tableName);
-                collection.Delete(type);
+                collection.Delete(id);
             }
         }
         public void DeleteAll<T>(string tableName)
