@@ -8,8 +8,8 @@ namespace SystemInformation
     {
         public static string GetSid()
         {
-            using (var scope = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem"))
-            using (var users = scope.Get())
+            using (var searcher = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem"))
+            using (var users = searcher.Get())
             {
                 // No interactive user (a service start, a remote session): no SID.
                 var userName = users.Cast<ManagementBaseObject>().First()["UserName"] as string;

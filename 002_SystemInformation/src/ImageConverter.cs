@@ -18,14 +18,12 @@ namespace SystemInformation
             var systemIcon = (Image)value;
             var stream = new MemoryStream();
             systemIcon.Save(stream, systemIcon.RawFormat);
-            byte[] array = stream.ToArray();
-
-            writer.WriteValue(array);
+            writer.WriteValue(stream.ToArray());
         }
 
         public override bool CanConvert(Type objectType)
         {
-            return (objectType == typeof(Image));
+            return objectType == typeof(Image);
         }
     }
 }
