@@ -478,13 +478,13 @@ namespace BackgroundService
                     return true.ToString();
 
                 case "GetCurrentConversation":
-                    var convUuid = JsonConvert.DeserializeObject<(string DeviceUuid, string ParentUuid, uint Limit)>(data);
+                    var conversationData = JsonConvert.DeserializeObject<(string ClientId, string ConversationId, uint Page)>(data);
                     return JsonConvert.SerializeObject(ApiClient.Instance
-                        .GetCurrentConversation(convUuid.DeviceUuid, convUuid.ParentUuid, convUuid.Limit).Result.Data);
+                        .GetCurrentConversation(conversationData.ClientId, conversationData.ConversationId, conversationData.Page).Result.Data);
 
                 case "ChangeMessageState":
-                    var changeMessageStateData = JsonConvert.DeserializeObject<(string MessageUuid, string Conversation, string State)>(data);
-                    RemoteServer.Core.ApiClient.Instance.ChangeMessageState(changeMessageStateData.MessageUuid, changeMessageStateData.Conversation, changeMessageStateData.State);
+                    var changeMessageStateData = JsonConvert.DeserializeObject<(string ClientId, string ConversationId, string MessageId)>(data);
+                    RemoteServer.Core.ApiClient.Instance.ChangeMessageState(changeMessageStateData.ClientId, changeMessageStateData.ConversationId, changeMessageStateData.MessageId);
                     return true.ToString();
 
                 case "GetConversation":
@@ -492,13 +492,13 @@ namespace BackgroundService
                     return JsonConvert.SerializeObject(ApiClient.Instance.GetConversations(parentUuid).Result.Data);
 
                 case "NewMessage":
-                    var newConv = JsonConvert.DeserializeObject<(string DeviceUuid, string ParentUuid, string Text)>(data);
-                    RemoteServer.Core.ApiClient.Instance.NewMessage(newConv.DeviceUuid, newConv.ParentUuid, newConv.Text);
+                    var newMessageData = JsonConvert.DeserializeObject<(string ClientId, string ConversationId, string Text)>(data);
+                    RemoteServer.Core.ApiClient.Instance.NewMessage(newMessageData.ClientId, newMessageData.ConversationId, newMessageData.Text);
                     return true.ToString();
 
                 case "GetClient":
-                    var subClient = JsonConvert.DeserializeObject<(string DeviceUuid, bool GetActiveConnection)>(data);
-                    return JsonConvert.SerializeObject(_apiClient.GetClient(subClient.DeviceUuid, subClient.GetActiveConnection).Result.Data);
+                    var clientData = JsonConvert.DeserializeObject<(string ChildUuid, bool IsSubUser)>(data);
+                    return JsonConvert.SerializeObject(_apiClient.GetClient(clientData.ChildUuid, clientData.IsSubUser).Result.Data);
 
                 case "AddNewProfile":
                     var newProfile = JsonConvert.DeserializeObject<AddNewProfile>(data);
@@ -524,8 +524,8 @@ namespace BackgroundService
                     return JsonConvert.SerializeObject(_apiClient.GetRequests(childUuidGr).Result.Data);
 
                 case "SetRequests":
-                    var reqData = JsonConvert.DeserializeObject<(string RequestUuId, bool Status)>(data);
-                    return (_apiClient.SetRequest(reqData.RequestUuId, reqData.Status).Result)
+                    var reqData = JsonConvert.DeserializeObject<(string RequestUuId, bool Accept)>(data);
+                    return (_apiClient.SetRequest(reqData.RequestUuId, reqData.Accept).Result)
                         ? true.ToString()
                         : false.ToString();
 

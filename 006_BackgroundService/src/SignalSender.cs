@@ -508,7 +508,7 @@ namespace BackgroundService
             });
             return response;
         }
-        public async Task<Messages> GetCurrentConversation((string clientId, string loggedInAccount, uint lastMessageAge) tuple)
+        public async Task<Messages> GetCurrentConversation((string clientId, string conversationId, uint page) tuple)
         {
             Messages response = null;
             await Task.Run(() =>
@@ -517,7 +517,7 @@ namespace BackgroundService
             });
             return response;
         }
-        public async Task<bool> ChangeMessageState((string clientId, string loggedInAccount, string messageState) tuple)
+        public async Task<bool> ChangeMessageState((string clientId, string conversationId, string messageId) tuple)
         {
             var response = false;
             await Task.Run(() =>
@@ -535,7 +535,7 @@ namespace BackgroundService
             });
             return response;
         }
-        public async Task<bool> NewMessage((string clientId, string loggedInAccount, string message) tuple)
+        public async Task<bool> NewMessage((string clientId, string conversationId, string message) tuple)
         {
             var response = false;
             await Task.Run(() =>
@@ -544,7 +544,7 @@ namespace BackgroundService
             });
             return response;
         }
-        public async Task<Client> GetClient((string clientId, bool isAdmin) tuple)
+        public async Task<Client> GetClient((string childUuid, bool isSubUser) tuple)
         {
             Client response = null;
             await Task.Run(() =>
@@ -572,7 +572,7 @@ namespace BackgroundService
             return await Task.Run(() => Newtonsoft.Json.JsonConvert.DeserializeObject<Request>(Send(CreateSignalTypeWithBody("GetRequests", profileUuid))));
 
         }
-        public async Task<bool> SetRequest((string requestUuid, bool isVerified) tuple)
+        public async Task<bool> SetRequest((string requestUuid, bool accept) tuple)
         {
             var response = false;
             await Task.Run(() =>
