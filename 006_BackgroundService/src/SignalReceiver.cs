@@ -192,10 +192,10 @@ namespace BackgroundService
                     return (pinStatus != null && pinStatus.StatusCode == HttpStatusCode.OK).ToString();
 
                 case "GetKidToken":
-                    string deviceUuid = JsonConvert.DeserializeObject<string>(data);
+                    string schoolExternalId = JsonConvert.DeserializeObject<string>(data);
                     var sid = AppContext.Instance.FirstOrDefault<CurrentUser>(AppContext.CurrentSid)?.Sid;
                     if (string.IsNullOrEmpty(sid)) return null;
-                    var tokenResult = _apiClient.GetSchoolKidToken(Device.GetDeviceUuid(sid).ToString(), deviceUuid);
+                    var tokenResult = _apiClient.GetSchoolKidToken(Device.GetDeviceUuid(sid).ToString(), schoolExternalId);
                     if (tokenResult.Result.StatusCode == HttpStatusCode.OK)
                     {
                         return JsonConvert.SerializeObject(tokenResult.Result?.Data);
@@ -323,13 +323,13 @@ namespace BackgroundService
                     return true.ToString();
 
                 case "DeleteLocalUser":
-                    int liteUser = JsonConvert.DeserializeObject<int>(data);
-                    AppContext.Instance.Delete<LocalUser>(liteUser, AppContext.LocalUsers);
+                    int localUserId = JsonConvert.DeserializeObject<int>(data);
+                    AppContext.Instance.Delete<LocalUser>(localUserId, AppContext.LocalUsers);
                     return true.ToString();
 
                 case "DeleteUser":
-                    int liteChildUser = JsonConvert.DeserializeObject<int>(data);
-                    AppContext.Instance.Delete<User>(liteChildUser, AppContext.Users);
+                    int userId = JsonConvert.DeserializeObject<int>(data);
+                    AppContext.Instance.Delete<User>(userId, AppContext.Users);
                     return true.ToString();
 
                 case "GetFilter":
@@ -367,8 +367,8 @@ namespace BackgroundService
                     return prChange.StatusCode == HttpStatusCode.OK ? true.ToString() : false.ToString();
 
                 case "GetCategories":
-                    string childUuid1 = JsonConvert.DeserializeObject<string>(data);
-                    return JsonConvert.SerializeObject(_apiClient.GetCategoriesList(childUuid1)
+                    string childUuidCategories = JsonConvert.DeserializeObject<string>(data);
+                    return JsonConvert.SerializeObject(_apiClient.GetCategoriesList(childUuidCategories)
                         .Result.Data);
 
                 case "GetBlackWhiteList":
