@@ -14,7 +14,7 @@ namespace BackgroundService
             {
                 x.Service<MainService>(s =>
                 {
-                    s.ConstructUsing(mainService => new MainService());
+                    s.ConstructUsing(settings => new MainService());
                     s.WhenStarted(mainService => { mainService.Start(); });
                     s.WhenStopped(mainService => { mainService.Stop(); });
                 });
