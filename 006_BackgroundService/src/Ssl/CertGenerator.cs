@@ -28,13 +28,13 @@ namespace BackgroundService.Ssl
         public static readonly SecureString SecureString =
             new NetworkCredential(string.Empty,Device.GetUniqueKey() + Device.GetConfigDeviceUuid()).SecurePassword;
 
-        public string CreateAndAddToStore(StoreName storeName, string subjectName, string inputPfxName,
+        public string CreateAndAddToStore(StoreName storeName, string subjectName, string outputPfxName,
             string outputCerName, X509KeyStorageFlags keyStorageFlags)
         {
             var cert = CreateSelfSignedCertificate(subjectName, keyStorageFlags);
             // Save returns outputCerName, so the store receives the text certificate, which
             // carries no private key.
-            return AddToStore(storeName, Save(cert, inputPfxName, outputCerName), inputPfxName);
+            return AddToStore(storeName, Save(cert, outputPfxName, outputCerName), outputPfxName);
         }
 
         private X509Certificate2 CreateSelfSignedCertificate(string subjectName,
@@ -102,13 +102,13 @@ namespace BackgroundService.Ssl
         }
 
 
-        private string Save(X509Certificate cert, string inputPfxName, string outputCerName)
+        private string Save(X509Certificate cert, string outputPfxName, string outputCerName)
         {
             // Relative file names resolve against the current directory, so pointing it at the
             // executable's folder places both files there. The change applies to the whole
             // process.
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            File.WriteAllBytes(inputPfxName,
+            File.WriteAllBytes(outputPfxName,
                 cert.Export(X509ContentType.Pfx, new NetworkCredential(string.Empty,SecureString).Password));
             // The DER bytes are base64-encoded with a line break every 76 characters and wrapped
             // in BEGIN/END markers. This is the text form that CreateFromCertFile reads back in
