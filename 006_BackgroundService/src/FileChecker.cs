@@ -31,10 +31,10 @@ namespace BackgroundService
                 // make sure we can get an exclusive lock for file, 
                 // it is possible that someone else is writing to it 
                 // while we want to access it.
-                int perTry = 0;
+                int lockTryCount = 0;
                 while (true) 
                 {
-                    perTry++;
+                    lockTryCount++;
                     try
                     {
                         using (FileStream stream = new FileStream(
@@ -52,7 +52,7 @@ namespace BackgroundService
                     {
                         Logger.Log.Instance.Info("CheckExistsAndWaitForFile failed to get an exclusive lock: " + fullPath + " " 
                             + e);
-                        if (perTry > 30)
+                        if (lockTryCount > 30)
                         {
                             Logger.Log.Instance.Info("CheckExistsAndWaitForFile giving up after 30 tries " + fullPath);
                             return false;
@@ -61,7 +61,7 @@ namespace BackgroundService
                     }
                 }
                 Logger.Log.Instance.Info(
-                    "CheckExistsAndWaitForFile returning true after tries " + fullPath + " " + perTry);
+                    "CheckExistsAndWaitForFile returning true after tries " + fullPath + " " + lockTryCount);
                 return true;
             } 
             return false;
