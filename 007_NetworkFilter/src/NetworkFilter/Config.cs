@@ -9,14 +9,14 @@ namespace NetworkFilter
     /// </summary>
     public class Config
     {
-        private static int _threadSafeBoolBackValueEnabledEnabledConfig = 0;
+        private static int _threadSafeBoolBackValueEnabledConfig = 0;
         public static bool EnabledConfig
         {
-            get => Interlocked.CompareExchange(ref _threadSafeBoolBackValueEnabledEnabledConfig, 1, 1) == 1;
+            get => Interlocked.CompareExchange(ref _threadSafeBoolBackValueEnabledConfig, 1, 1) == 1;
             set
             {
-                if (value) Interlocked.CompareExchange(ref _threadSafeBoolBackValueEnabledEnabledConfig, 1, 0);
-                else Interlocked.CompareExchange(ref _threadSafeBoolBackValueEnabledEnabledConfig, 0, 1);
+                if (value) Interlocked.CompareExchange(ref _threadSafeBoolBackValueEnabledConfig, 1, 0);
+                else Interlocked.CompareExchange(ref _threadSafeBoolBackValueEnabledConfig, 0, 1);
             }
         }
 
