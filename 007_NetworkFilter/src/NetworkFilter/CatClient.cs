@@ -50,7 +50,7 @@ namespace NetworkFilter
 
         public async Task<bool> InitOrRefreshSettings()
         {
-            var configKetsLoaded = await Config.SetConfigKeys();
+            var configKeysLoaded = await Config.SetConfigKeys();
             var appContext = AppContext.Instance;
             string currentSid = appContext.FirstOrDefault<CurrentUser>(AppContext.CurrentSid).Sid;
             LocalUser = appContext.FindAll<LocalUser>(AppContext.LocalUsers).FirstOrDefault(u => u.Sid == currentSid && u.IsAtSchool == RemoteState.IsAtSchool);
@@ -91,7 +91,7 @@ namespace NetworkFilter
                 HostsEditor.Clean();
             }
 
-            return configKetsLoaded;
+            return configKeysLoaded;
         }
         public void RefreshBlockedAllowsApps()
         {
