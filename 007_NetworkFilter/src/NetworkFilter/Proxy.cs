@@ -46,7 +46,7 @@ namespace NetworkFilter
             InternetSetOption(IntPtr.Zero, INTERNET_OPTION_REFRESH, IntPtr.Zero, 0);
         }
 
-        private static readonly string Values = string.Join(";", Hosts.GetAllowedHosts().ToArray());
+        private static readonly string ProxyOverrideValue = string.Join(";", Hosts.GetAllowedHosts().ToArray());
 
         public static Proxy Instance { get; } = new Proxy();
         private Proxy()
@@ -146,9 +146,9 @@ namespace NetworkFilter
                     needToBeRefreshed = true;
                 }
 
-                if (key?.GetValue("ProxyOverride") == null || key.GetValue("ProxyOverride").ToString() != Values)
+                if (key?.GetValue("ProxyOverride") == null || key.GetValue("ProxyOverride").ToString() != ProxyOverrideValue)
                 {
-                    key?.SetValue("ProxyOverride", Values, RegistryValueKind.String);
+                    key?.SetValue("ProxyOverride", ProxyOverrideValue, RegistryValueKind.String);
                     needToBeRefreshed = true;
                 }
 
@@ -196,9 +196,9 @@ namespace NetworkFilter
                 var localmachine = Registry.LocalMachine;
                 var key = localmachine.OpenSubKey(regName, true) ??
                           localmachine.CreateSubKey(regName);
-                var base4Value = Convert.ToInt32(!enable).ToString();
+                var oppositeValue = Convert.ToInt32(!enable).ToString();
                 if (key?.GetValue("ProxySettingsPerUser") == null ||
-                    key.GetValue("ProxySettingsPerUser").ToString() == base4Value)
+                    key.GetValue("ProxySettingsPerUser").ToString() == oppositeValue)
                 {
                     key?.SetValue("ProxySettingsPerUser", Convert.ToInt32(enable), RegistryValueKind.DWord);
                 }
