@@ -5,9 +5,9 @@ namespace System.Runtime.CompilerServices
     {
         public readonly byte Flag;
 
-        public NullableContextAttribute(byte isNullableEnabled)
+        public NullableContextAttribute(byte flag)
         {
-            Flag = isNullableEnabled;
+            Flag = flag;
         }
     }
 }
