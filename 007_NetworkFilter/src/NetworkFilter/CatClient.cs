@@ -184,8 +184,7 @@ namespace NetworkFilter
         /// <returns>Info with is webstite valied or not</returns>
         public async Task<SiteCategory> ValidateUrlAsync(Uri uri, string childUuid)
         {
-            var isWhiteListed = GetWhiteListing(uri);
-            if (isWhiteListed)
+            if (GetWhiteListing(uri))
             {
                 return new SiteCategory(ValidationState.WhiteListed);
             }
@@ -286,8 +285,7 @@ namespace NetworkFilter
             request.Headers.Add("User-Agent", UserAgent.ObderexApIv3);
             if (data != null)
             {
-                var content = new StringContent(JsonConvert.SerializeObject(data), Encoding.UTF8, "application/json");
-                request.Content = content;
+                request.Content = new StringContent(JsonConvert.SerializeObject(data), Encoding.UTF8, "application/json");
             }
             return request;
         }
