@@ -32,12 +32,12 @@ namespace NetworkFilter
         /// <summary>
         /// Cache of url accepted by Cat-Client (white-listed)
         /// </summary>
-        private readonly DomainCache _whiteListCache = new DomainCache(IgnoreImagesBelow, 30);
+        private readonly DomainCache _whiteListCache = new DomainCache(4096, 30);
 
         /// <summary>
         /// Cache of urls rejected by Cat-Client (black-listed)
         /// </summary>
-        private readonly DomainCache _blackListCache = new DomainCache(IgnoreImagesBelow, 30, true);
+        private readonly DomainCache _blackListCache = new DomainCache(4096, 30, true);
 
         private readonly HttpClient _client = new HttpClient();
 
