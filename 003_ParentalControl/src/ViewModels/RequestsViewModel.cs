@@ -4,7 +4,7 @@
  * detail. Allow or Block sends the decision for the selected item and then reloads the list
  * through Init. Loading, Show and ShowDetail are visibility flags that the view uses to switch
  * between the list, the detail panel and a loading overlay. The raw server reply is passed from
- * the worker thread to the completion handler through the List property.
+ * the worker thread to the completion handler through the LoadedRequests property.
  */
 #region
 
@@ -83,7 +83,7 @@ namespace ParentalControl.ViewModels
         /// Written on the worker thread and read in OnWorkerCompleted; when it is null, the list
         /// comes out empty.
         /// </summary>
-        private Request List { get; set; }
+        private Request LoadedRequests { get; set; }
 
         public ObservableCollection<RequestItem> RequestList
         {
@@ -127,7 +127,7 @@ namespace ParentalControl.ViewModels
         {
             // Blocks the worker thread on the async call through Result, which keeps the UI thread
             // free while the request runs.
-            List = SignalSender.Instance.GetRequests(_child.uuid).Result;
+            LoadedRequests = SignalSender.Instance.GetRequests(_child.uuid).Result;
         }
 
         /// <summary>
@@ -138,11 +138,11 @@ namespace ParentalControl.ViewModels
         {
             var requests = new List<RequestItem>();
 
-            if (List != null)
+            if (LoadedRequests != null)
             {
-                if (List.application_requests != null)
+                if (LoadedRequests.application_requests != null)
                 {
-                    foreach (var app in List.application_requests)
+                    foreach (var app in LoadedRequests.application_requests)
                     {
                         // The timestamp counts seconds from the Unix epoch, with no time-zone
                         // conversion; for example, 86400 becomes "1970-01-02 00:00:00".
@@ -160,9 +160,9 @@ namespace ParentalControl.ViewModels
                     }
                 }
 
-                if (List.url_requests != null)
+                if (LoadedRequests.url_requests != null)
                 {
-                    foreach (var url in List.url_requests)
+                    foreach (var url in LoadedRequests.url_requests)
                     {
                         var dtDateTime = new DateTime(1970, 1, 1, 0, 0, 0, 0);
                         var unixTime = dtDateTime.AddSeconds(url.timestamp);
