@@ -220,8 +220,8 @@ namespace ParentalControl.ViewModels
             if (accessibilityLocalAccountStatus != null)
             {
                 var accessibilityLocalAccountStatusLabel = (Label) accessibilityLocalAccountStatus;
-                var childComponents = button.DataContext as Child;
-                accessibilityLocalAccountStatusLabel.Content = new AccessibilityLocalAccountStatusConverter().Convert(childComponents?.uuid, null, null, null);
+                var child = button.DataContext as Child;
+                accessibilityLocalAccountStatusLabel.Content = new AccessibilityLocalAccountStatusConverter().Convert(child?.uuid, null, null, null);
                 var peer = UIElementAutomationPeer.FromElement(accessibilityLocalAccountStatus) ?? UIElementAutomationPeer.CreatePeerForElement(accessibilityLocalAccountStatus);
                 peer.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
             }

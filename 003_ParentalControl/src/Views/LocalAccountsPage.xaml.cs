@@ -55,8 +55,8 @@ namespace ParentalControl.Views
             }
             else
             {
-                var internetPage = new SelectProfilePage(_parentWindow, this, AccountsPanel, btnLocalAccount);
-                ProfileFrame.Content = internetPage;
+                var selectProfilePage = new SelectProfilePage(_parentWindow, this, AccountsPanel, btnLocalAccount);
+                ProfileFrame.Content = selectProfilePage;
                 ChangeMenuVisibility(false);
             }
 
