@@ -325,12 +325,12 @@ namespace ParentalControl.ViewModels
         {
             get
             {
-                return new RelayCommand(Action, null);
+                return new RelayCommand(ExecuteSendMessage, null);
             }
         }
 
 
-        private async void Action(object o)
+        private async void ExecuteSendMessage(object o)
         {
             await SendMessage(o);
         }
