@@ -91,12 +91,12 @@ namespace ParentalControl.Security
             return new RawSecurityDescriptor(psd, 0);
         }
 
-        public static void SetProcessSecurityDescriptor(IntPtr processHandle, RawSecurityDescriptor dacl)
+        public static void SetProcessSecurityDescriptor(IntPtr processHandle, RawSecurityDescriptor descriptor)
         {
             // Serializes the whole descriptor to bytes; only its DACL part is applied, because
             // only DiscretionaryAcl is passed.
-            var rawsd = new byte[dacl.BinaryLength];
-            dacl.GetBinaryForm(rawsd, 0);
+            var rawsd = new byte[descriptor.BinaryLength];
+            descriptor.GetBinaryForm(rawsd, 0);
             if (!SetKernelObjectSecurity(processHandle, (int) (SecurityInfos.DiscretionaryAcl), rawsd))
                 throw new Win32Exception();
         }
