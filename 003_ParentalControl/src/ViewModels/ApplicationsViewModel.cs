@@ -124,8 +124,7 @@ namespace ParentalControl.ViewModels
             var applications = SignalSender.Instance.GetApplications(_child.uuid).Result;
             if (applications?.applications != null && applications.applications.Count > 0)
             {
-                var list = applications.applications;
-                _applicationsList = new ObservableCollection<Application>(list);
+                _applicationsList = new ObservableCollection<Application>(applications.applications);
             }
         }
 

@@ -191,7 +191,7 @@ namespace ParentalControl.ViewModels
                     return;
                 }
 
-                var list = result.Result.conversations.Select(conversation => conversation).ToList();
+                var list = result.Result.conversations.ToList();
                 _chatUsersList = new ObservableCollection<Conversation>(list);
                 
                 if (!string.IsNullOrEmpty(_currentConversationKey))

@@ -131,16 +131,14 @@ namespace ParentalControl.ViewModels
 
             if (categories?.categories_list != null)
             {
-                var categoriesList = categories.categories_list;
-                _categoriesList = new ObservableCollection<Category>(categoriesList);
+                _categoriesList = new ObservableCollection<Category>(categories.categories_list);
             }
 
             var urls = BackgroundService.SignalSender.Instance.GetBlackWhiteList(_child.uuid).Result;
 
             if (urls?.urls != null)
             {
-                var url = urls.urls;
-                _urls = new ObservableCollection<UrlItem>(url);
+                _urls = new ObservableCollection<UrlItem>(urls.urls);
             }
         }
 
@@ -239,8 +237,7 @@ namespace ParentalControl.ViewModels
 
             if (urls?.urls != null)
             {
-                var url = urls.urls;
-                _urls = new ObservableCollection<UrlItem>(url);
+                _urls = new ObservableCollection<UrlItem>(urls.urls);
                 Urls = _urls;
             }
         }

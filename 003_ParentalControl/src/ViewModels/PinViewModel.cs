@@ -165,7 +165,7 @@ namespace ParentalControl.ViewModels
             if (result)
             {
                 PinSentNewPin = Visibility.Visible;
-                await Task.Delay(TimeSpan.FromSeconds(Convert.ToDouble(2)));
+                await Task.Delay(TimeSpan.FromSeconds(2));
                 PinSentNewPin = Visibility.Hidden;
             }
         }

@@ -93,8 +93,7 @@ namespace ParentalControl.ViewModels
 
         private void BackgroundWorkerOnDoWork(object sender, DoWorkEventArgs e)
         {
-            var task = GetChildrenAndAvatars();
-            _childrenList = task.Result;
+            _childrenList = GetChildrenAndAvatars().Result;
         }
 
         private void OnWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
