@@ -152,7 +152,7 @@ namespace ParentalControl.Localization
             var target = serviceProvider as IProvideValueTarget;
             // TargetObject is null when the target is not a FrameworkElement, so the fallback key
             // loses its name part; for example, "_Text".
-            var rootObject = (serviceProvider as IProvideValueTarget)?.TargetObject as FrameworkElement;
+            var rootObject = target?.TargetObject as FrameworkElement;
             var targetProperty = target?.TargetProperty as DependencyProperty;
             // For example, a TextBlock named Header with its Text property gives "Header_Text".
             var resourceKey = $"{rootObject?.Name}_{targetProperty?.Name}";
@@ -171,7 +171,7 @@ namespace ParentalControl.Localization
             binding.Bindings.Add(new Binding
             {
                 Source = LocalizationManager.Instance,
-                Path = new PropertyPath($"{nameof(LocalizationManager.CurrentCulture)}")
+                Path = new PropertyPath(nameof(LocalizationManager.CurrentCulture))
             });
 
             // Check whether key is specified via a binding (i.e. from View Model)

@@ -190,7 +190,7 @@ namespace ParentalControl.Views
             {
                 Text = LocalizationManager.Instance.GetValue("SocialMediaLoginHeader", true) + " " + socialMediaType,
                 TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 20),
-                FontWeight = FontWeight.FromOpenTypeWeight(700),
+                FontWeight = FontWeights.Bold,
                 FontSize = 16,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 TextAlignment = TextAlignment.Center
@@ -207,7 +207,7 @@ namespace ParentalControl.Views
             {
                 Text = LocalizationManager.Instance.GetValue("SocialMediaRemember", true),
                 TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 20),
-                FontWeight = FontWeight.FromOpenTypeWeight(500),
+                FontWeight = FontWeights.Medium,
                 HorizontalAlignment = HorizontalAlignment.Center
             };
             var textBox = new System.Windows.Controls.TextBox()

@@ -40,7 +40,7 @@ namespace ParentalControl.Views.SocialMedia
                 webBrowser.MessageHook += webBrowser_MessageHook;
                 DeleteFacebookCookie();
                 var url =
-                    $"{"https://www.facebook.com/dialog/oauth?client_id="}{AppId}{"&scope=email&display=popup&redirect_uri="}{"https://parent-portal.example/connect/facebook/check"}{"&response_type=token"}";                          
+                    $"https://www.facebook.com/dialog/oauth?client_id={AppId}&scope=email&display=popup&redirect_uri=https://parent-portal.example/connect/facebook/check&response_type=token";
                 webBrowser.Navigate(url);
             };
         }
@@ -83,7 +83,7 @@ namespace ParentalControl.Views.SocialMedia
         /// </summary>
         private async Task<SocialMediaUserInfo> GetUserInfo(string accessToken)
         {
-            var url = $"{"https://graph.facebook.com/me?fields=id,first_name,email&access_token="}{accessToken}";
+            var url = $"https://graph.facebook.com/me?fields=id,first_name,email&access_token={accessToken}";
             var httpClient = new HttpClient();
             var message = await httpClient.GetAsync(url);
             var response = await message.Content.ReadAsStringAsync();
@@ -100,8 +100,7 @@ namespace ParentalControl.Views.SocialMedia
         private void DeleteFacebookCookie()
         {
             const string facebookCookie = "c_user=; expires={0:R}; path=/; domain=.facebook.com";
-            string cookieString;
-            cookieString = string.Format(facebookCookie, DateTime.UtcNow.AddDays(-1).ToString("R"));
+            var cookieString = string.Format(facebookCookie, DateTime.UtcNow.AddDays(-1).ToString("R"));
             System.Windows.Application.SetCookie(new Uri("https://www.facebook.com"), cookieString);
         }
         /// <summary>
