@@ -125,16 +125,14 @@ namespace ParentalControl.ViewModels
         {
             var filter = SignalSender.Instance.GetFilter();
             var protectionIsChecked = ProtectionEnableDisable;
+            if (filter == null)
             {
-                if (filter == null)
-                {
-                    await SignalSender.Instance.AddFilter(protectionIsChecked);
-                }
-                else
-                {
-                    filter.IsEnabled = protectionIsChecked;
-                    await SignalSender.Instance.UpdateFilter(filter);
-                }
+                await SignalSender.Instance.AddFilter(protectionIsChecked);
+            }
+            else
+            {
+                filter.IsEnabled = protectionIsChecked;
+                await SignalSender.Instance.UpdateFilter(filter);
             }
             SignalSender.Instance.EnableFilter(protectionIsChecked);
             
