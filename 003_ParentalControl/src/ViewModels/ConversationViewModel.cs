@@ -26,7 +26,7 @@ namespace ParentalControl.ViewModels
         private string _currentConversationId = null;
         private string _currentConversationKey = null;
 
-        private ObservableCollection<Message> _conversationsList = new ObservableCollection<Message>();
+        private ObservableCollection<Message> _messagesList = new ObservableCollection<Message>();
         private ObservableCollection<Conversation> _chatUsersList = new ObservableCollection<Conversation>();
 
         private Visibility _loading = Visibility.Collapsed;
@@ -36,13 +36,13 @@ namespace ParentalControl.ViewModels
         public TextBox MessageContentTextBox { get; set; }
         public Action<bool> OnNewMessage { get; set; }
 
-        public ObservableCollection<Message> ConversationsList
+        public ObservableCollection<Message> MessagesList
         {
-            get => _conversationsList;
+            get => _messagesList;
             set
             {
-                _conversationsList = value;
-                RaisePropertyChangedEvent("ConversationsList");
+                _messagesList = value;
+                RaisePropertyChangedEvent("MessagesList");
             }
         }
 
@@ -161,11 +161,11 @@ namespace ParentalControl.ViewModels
                                     Encoding.UTF8.GetBytes(_configKeys.encrypt_iv)).Trim();
                         }
                         listOfMessages.Reverse();
-                        _conversationsList = new ObservableCollection<Message>(listOfMessages);
+                        _messagesList = new ObservableCollection<Message>(listOfMessages);
                     }
                 }
 
-                ConversationsList = _conversationsList ?? new ObservableCollection<Message>();
+                MessagesList = _messagesList ?? new ObservableCollection<Message>();
             }
             catch (Exception e)
             {
@@ -302,9 +302,9 @@ namespace ParentalControl.ViewModels
                             Encoding.UTF8.GetBytes(_configKeys.encrypt_iv)).Trim();
                 }
 
-                _conversationsList = new ObservableCollection<Message>(listOfMessages);
+                _messagesList = new ObservableCollection<Message>(listOfMessages);
 
-                ConversationsList = _conversationsList;
+                MessagesList = _messagesList;
 
                 Loading = Visibility.Collapsed;
 
@@ -367,8 +367,8 @@ namespace ParentalControl.ViewModels
                             Encoding.UTF8.GetBytes(_configKeys.encrypt_iv)).Trim();
                 }
 
-                _conversationsList = new ObservableCollection<Message>(listOfMessages);
-                ConversationsList = _conversationsList;
+                _messagesList = new ObservableCollection<Message>(listOfMessages);
+                MessagesList = _messagesList;
 
                 MessageContentTextBox.Text = string.Empty;
 
@@ -410,10 +410,10 @@ namespace ParentalControl.ViewModels
                                 Convert.FromBase64String(message.message_body.Replace(@"\m", string.Empty)),
                                 Encoding.UTF8.GetBytes(_currentConversationKey),
                                 Encoding.UTF8.GetBytes(_configKeys.encrypt_iv)).Trim();
-                        _conversationsList.Insert(0, message);
+                        _messagesList.Insert(0, message);
                     }
                 }
-                ConversationsList = _conversationsList;
+                MessagesList = _messagesList;
                 Loading = Visibility.Collapsed;
             }
             catch (Exception e)
