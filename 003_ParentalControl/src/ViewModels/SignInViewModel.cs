@@ -30,7 +30,7 @@ namespace ParentalControl.ViewModels
         private LanguageItem _selectedLanguageItem = new LanguageItem();
         private bool _isLogged;
         private string _username;
-        private Visibility _visibility = Visibility.Hidden;
+        private Visibility _loginError = Visibility.Hidden;
         private bool _notLoading;
         private Visibility _loading = Visibility.Hidden;
         private Visibility _showMessageOnlyLoginPassword = Visibility.Collapsed;
@@ -86,13 +86,13 @@ namespace ParentalControl.ViewModels
             }
         }
 
-        public Visibility Visibility
+        public Visibility LoginError
         {
-            get { return _visibility; }
+            get { return _loginError; }
             set
             {
-                _visibility = value;
-                RaisePropertyChangedEvent("Visibility");
+                _loginError = value;
+                RaisePropertyChangedEvent("LoginError");
             }
         }
 
@@ -216,7 +216,7 @@ namespace ParentalControl.ViewModels
             {
                 NotLoading = Inverter.Invert(true);
                 Loading = Visibility.Collapsed;
-                Visibility = Visibility.Visible;
+                LoginError = Visibility.Visible;
                 return;
             }
             var response = await IsSocialMediaLogged(userInfo.accessToken, socialMediaType);
@@ -230,7 +230,7 @@ namespace ParentalControl.ViewModels
                 ShowMessageOnlyLoginPassword = Visibility.Visible;
                 NotLoading = Inverter.Invert(true);
                 Loading = Visibility.Collapsed;
-                Visibility = Visibility.Hidden;
+                LoginError = Visibility.Hidden;
                 return;
             }
             if (isAuthenticate)
@@ -253,7 +253,7 @@ namespace ParentalControl.ViewModels
                 {
                     NotLoading = Inverter.Invert(true);
                     Loading = Visibility.Collapsed;
-                    Visibility = Visibility.Visible;
+                    LoginError = Visibility.Visible;
                 }
             }
         }
@@ -282,7 +282,7 @@ namespace ParentalControl.ViewModels
         private async void CloseAndLogIn()
         {
             Loading = Visibility.Collapsed;
-            Visibility = Visibility.Hidden;
+            LoginError = Visibility.Hidden;
             IsLogged = true;
             await SignalSender.Instance.InitOrRefreshCatSettings();
             await Task.Run(() => Task.Delay(TimeSpan.FromMilliseconds(300)));
@@ -326,7 +326,7 @@ namespace ParentalControl.ViewModels
             {
                 NotLoading = Inverter.Invert(true);
                 Loading = Visibility.Collapsed;
-                Visibility = Visibility.Visible;
+                LoginError = Visibility.Visible;
                 if (LoginTextBlock != null)
                 {
                     var peer = UIElementAutomationPeer.FromElement(LoginTextBlock) ?? UIElementAutomationPeer.CreatePeerForElement(LoginTextBlock);
@@ -335,7 +335,7 @@ namespace ParentalControl.ViewModels
                 return;
             }
             Loading = Visibility.Collapsed;
-            Visibility = Visibility.Hidden;
+            LoginError = Visibility.Hidden;
             IsLogged = true;
             await SignalSender.Instance.InitOrRefreshCatSettings();
             await Task.Run(() => Task.Delay(TimeSpan.FromMilliseconds(300)));
