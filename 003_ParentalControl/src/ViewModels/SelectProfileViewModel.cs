@@ -93,8 +93,7 @@ namespace ParentalControl.ViewModels
 
         private void BackgroundWorkerOnDoWork(object sender, DoWorkEventArgs e)
         {
-            var task = GetChildrenAndAvatars();
-            _childrenList = task.Result;
+            _childrenList = GetChildrenAndAvatars().Result;
         }
 
         private void OnWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -220,8 +219,8 @@ namespace ParentalControl.ViewModels
             if (accessibilityLocalAccountStatus != null)
             {
                 var accessibilityLocalAccountStatusLabel = (Label) accessibilityLocalAccountStatus;
-                var childComponents = button.DataContext as Child;
-                accessibilityLocalAccountStatusLabel.Content = new AccessibilityLocalAccountStatusConverter().Convert(childComponents?.uuid, null, null, null);
+                var child = button.DataContext as Child;
+                accessibilityLocalAccountStatusLabel.Content = new AccessibilityLocalAccountStatusConverter().Convert(child?.uuid, null, null, null);
                 var peer = UIElementAutomationPeer.FromElement(accessibilityLocalAccountStatus) ?? UIElementAutomationPeer.CreatePeerForElement(accessibilityLocalAccountStatus);
                 peer.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
             }
