@@ -16,7 +16,7 @@ namespace RemoteServer.Algorithms
         private static readonly RNGCryptoServiceProvider Random = new RNGCryptoServiceProvider();
         private static readonly BigInteger DevicePrivateKey = RandomInRangeFromZeroToPositive(Random, BigInteger.Pow(2, 256));
         // The modulus: the 2048-bit MODP group prime (RFC 3526, group 14).
-        private static readonly BigInteger DevicePublicKey = BigInteger.Parse("0FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F14374FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7EDEE386BFB5A899FA5AE9F24117C4B1FE649286651ECE45B3DC2007CB8A163BF0598DA48361C55D39A69163FA8FD24CF5F83655D23DCA3AD961C62F356208552BB9ED529077096966D670C354E4ABC9804F1746C08CA18217C32905E462E36CE3BE39E772C180E86039B2783A2EC07A28FB5C55DF06F4C52C9DE2BCBF6955817183995497CEA956AE515D2261898FA051015728E5A8AACAA68FFFFFFFFFFFFFFFF", NumberStyles.HexNumber);
+        private static readonly BigInteger Modulus = BigInteger.Parse("0FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F14374FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7EDEE386BFB5A899FA5AE9F24117C4B1FE649286651ECE45B3DC2007CB8A163BF0598DA48361C55D39A69163FA8FD24CF5F83655D23DCA3AD961C62F356208552BB9ED529077096966D670C354E4ABC9804F1746C08CA18217C32905E462E36CE3BE39E772C180E86039B2783A2EC07A28FB5C55DF06F4C52C9DE2BCBF6955817183995497CEA956AE515D2261898FA051015728E5A8AACAA68FFFFFFFFFFFFFFFF", NumberStyles.HexNumber);
 
         public static byte[] SenderPublicKey;
         public static byte[] ReceiverPublicKey;
@@ -26,20 +26,20 @@ namespace RemoteServer.Algorithms
 
         private static BigInteger RandomInRangeFromZeroToPositive(RandomNumberGenerator rng, BigInteger max)
         {
-            const int dividend = 8;
+            const int bitsPerByte = 8;
             var bytes = max.ToByteArray();
 
             byte mask = 0x00;
-            var maxiumumByte = bytes[bytes.Length - 1];
+            var maximumByte = bytes[bytes.Length - 1];
 
-            for (var value = dividend - 1; value >= 0; --value)
+            for (var value = bitsPerByte - 1; value >= 0; --value)
             {
-                if ((maxiumumByte & (1 << value)) == 0)
+                if ((maximumByte & (1 << value)) == 0)
                 {
                     continue;
                 }
 
-                var shift = dividend - 1 - value;
+                var shift = bitsPerByte - 1 - value;
                 mask = (byte)(0xFF >> shift);
                 break;
             }
@@ -81,23 +81,23 @@ namespace RemoteServer.Algorithms
 
         public static ConfigRequest GetConfigRequest(string deviceUuid)
         {
-            var devicePublicKey = GetDeviceUuidKey(deviceUuid);
-            return new ConfigRequest(DevicePublicKey.ToString(), devicePublicKey.ToString(),
-                GeneratePrivatePublicPart(devicePublicKey).ToString());
+            var deviceUuidKey = GetDeviceUuidKey(deviceUuid);
+            return new ConfigRequest(Modulus.ToString(), deviceUuidKey.ToString(),
+                GeneratePrivatePublicPart(deviceUuidKey).ToString());
         }
 
-        private static BigInteger GeneratePrivatePublicPart(BigInteger serverPublicKey) =>
-            BigInteger.ModPow(serverPublicKey, DevicePrivateKey, DevicePublicKey);
+        private static BigInteger GeneratePrivatePublicPart(BigInteger deviceUuidKey) =>
+            BigInteger.ModPow(deviceUuidKey, DevicePrivateKey, Modulus);
 
         private static BigInteger GenerateKeyFull(BigInteger keyPartServer) => 
-            BigInteger.ModPow(keyPartServer, DevicePrivateKey, DevicePublicKey);
+            BigInteger.ModPow(keyPartServer, DevicePrivateKey, Modulus);
 
-        public static async Task<SystemKeys> GenerateKeys(ConfigKeys it, string deviceUuid)
+        public static async Task<SystemKeys> GenerateKeys(ConfigKeys configKeys, string deviceUuid)
         {
-            if(it == null)
+            if(configKeys == null)
                 return null;
 
-            var newKey = "GalraVia" + GenerateKeyFull(BigInteger.Parse(it.key_part_server)) + "Config";
+            var newKey = "GalraVia" + GenerateKeyFull(BigInteger.Parse(configKeys.key_part_server)) + "Config";
             var apiKey = string.Empty;
             var apiSecret = string.Empty;
             var encryptIv = string.Empty;
@@ -105,10 +105,10 @@ namespace RemoteServer.Algorithms
 
             await Task.Run(() =>
             {
-                apiKey = DecryptAndFormatKeys(newKey, deviceUuid, it.api_key);
-                apiSecret = DecryptAndFormatKeys(newKey, deviceUuid, it.api_secret);
-                encryptIv = DecryptAndFormatKeys(newKey, deviceUuid, it.encrypt_iv);
-                encryptKey = DecryptAndFormatKeys(newKey, deviceUuid, it.encrypt_key);
+                apiKey = DecryptAndFormatKeys(newKey, deviceUuid, configKeys.api_key);
+                apiSecret = DecryptAndFormatKeys(newKey, deviceUuid, configKeys.api_secret);
+                encryptIv = DecryptAndFormatKeys(newKey, deviceUuid, configKeys.encrypt_iv);
+                encryptKey = DecryptAndFormatKeys(newKey, deviceUuid, configKeys.encrypt_key);
             });
             
             return new SystemKeys(apiKey, apiSecret, encryptKey , encryptIv );
@@ -127,19 +127,19 @@ namespace RemoteServer.Algorithms
                 return new string(DecryptAes(key,token, encrypted).Where(char.IsDigit).ToArray());
         }
         
-        public static string DecryptAes(string key1, string key2, string text)
+        public static string DecryptAes(string key, string iv, string text)
         {
-            using var rDelAesCryptoProvider = new AesCryptoServiceProvider();
-            rDelAesCryptoProvider.IV = Encoding.UTF8.GetBytes(key2.Take(16).ToArray());
-            rDelAesCryptoProvider.Key = Encoding.UTF8.GetBytes(key1.Take(16).ToArray());
-            rDelAesCryptoProvider.Mode = CipherMode.CBC;
-            rDelAesCryptoProvider.Padding = PaddingMode.None;
-            var decryptedString = Convert.FromBase64String(text);
+            using var aes = new AesCryptoServiceProvider();
+            aes.IV = Encoding.UTF8.GetBytes(iv.Take(16).ToArray());
+            aes.Key = Encoding.UTF8.GetBytes(key.Take(16).ToArray());
+            aes.Mode = CipherMode.CBC;
+            aes.Padding = PaddingMode.None;
+            var encryptedBytes = Convert.FromBase64String(text);
 
-            using (var encryptor = rDelAesCryptoProvider.CreateDecryptor())
+            using (var decryptor = aes.CreateDecryptor())
             {
 
-                var decrypted = encryptor.TransformFinalBlock(decryptedString, 0, decryptedString.Length);
+                var decrypted = decryptor.TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length);
                 return Encoding.UTF8.GetString(decrypted);
             }
         }
