@@ -175,7 +175,7 @@ namespace RemoteServer.Core
             }
 
             await CheckConfigKeysAndRefreshIsNeeded();
-            var request = new RestRequest("v4/user");
+            var request = new RestRequest(EndPointsConfig.UserRegister);
             request.Method = Method.POST;
             AddOrUpdateRegisterForgotPasswordHeaders(request);
             request.AddJsonBody(userRegister, "application/json");
@@ -200,7 +200,7 @@ namespace RemoteServer.Core
             });
 
             await CheckConfigKeysAndRefreshIsNeeded();
-            var request = new RestRequest("v4/user/password/forgot", Method.POST);
+            var request = new RestRequest(EndPointsConfig.PasswordForgot, Method.POST);
             var parametes = new
             {
                 email = login.login
@@ -233,7 +233,7 @@ namespace RemoteServer.Core
                 language = cultureInfo.TwoLetterISOLanguageName;
             }
 
-            request.AddOrUpdateParameter("X-SK-Partner", "obderex", ParameterType.HttpHeader);
+            request.AddOrUpdateParameter("X-SK-Partner", EndPointsConfig.PartnerName, ParameterType.HttpHeader);
             request.AddOrUpdateParameter("X-SK-API-KEY", EndPointsConfig.WsKey, ParameterType.HttpHeader);
             request.AddOrUpdateParameter("X-SK-API-SECRET", EndPointsConfig.WsSecret, ParameterType.HttpHeader);
             request.AddOrUpdateParameter("user-agent", UserAgent.ObderexApIv3, ParameterType.HttpHeader);
@@ -255,7 +255,7 @@ namespace RemoteServer.Core
         public async Task<IRestResponse<TokenJWT>> Authenticate(string username, string password)
         {
             await CheckConfigKeysAndRefreshIsNeeded();
-            var restRequest = new RestRequest("v4/jwt/token")
+            var restRequest = new RestRequest(EndPointsConfig.JwtToken)
             {
                 Method = Method.POST,
                 RequestFormat = DataFormat.Json
@@ -307,7 +307,7 @@ namespace RemoteServer.Core
         private async Task<IRestResponse<TokenJWT>> RefreshToken(string refreshToken)
         {
             await CheckConfigKeysAndRefreshIsNeeded();
-            var restRequest = new RestRequest("v4/jwt/refresh", Method.POST)
+            var restRequest = new RestRequest(EndPointsConfig.JwtTokenRefresh, Method.POST)
             {
                 RequestFormat = DataFormat.Json
             };
@@ -447,7 +447,7 @@ namespace RemoteServer.Core
                 {"Connection", "Keep-Alive"},
                 {"UserAction", "1"},
                 {"Mode", "0"},
-                {"X-SK-Partner", "obderex"},
+                {"X-SK-Partner", EndPointsConfig.PartnerName},
                 {"X-SK-API-KEY", EndPointsConfig.WsKey},
                 {"X-SK-API-SECRET", EndPointsConfig.WsSecret},
                 {"User-Agent", UserAgent.ObderexApIv3},
@@ -470,7 +470,7 @@ namespace RemoteServer.Core
             {
                 {"Accept", "text/html"},
                 {"Accept-Language", language},
-                {"X-SK-Partner", "obderex"},
+                {"X-SK-Partner", EndPointsConfig.PartnerName},
                 {"X-SK-API-KEY", EndPointsConfig.WsKey},
                 {"X-SK-API-SECRET", EndPointsConfig.WsSecret},
                 {"User-Agent", UserAgent.ObderexApIv3},
@@ -665,7 +665,7 @@ namespace RemoteServer.Core
         
         public async Task<IRestResponse<Client>> GetClient(string childUuid, bool subUser)
         {
-            var restRequest = new RestRequest("v4/client", Method.GET);
+            var restRequest = new RestRequest(EndPointsConfig.Client, Method.GET);
             restRequest = SetRequestHeaders(restRequest);
             if (!string.IsNullOrEmpty(childUuid) && !subUser)
                 restRequest.AddParameter("kid_id", childUuid, ParameterType.QueryString);
@@ -817,7 +817,7 @@ namespace RemoteServer.Core
                 language = cultureInfo.TwoLetterISOLanguageName;
             }
 
-            request.AddOrUpdateParameter("X-SK-Partner", "obderex", ParameterType.HttpHeader);
+            request.AddOrUpdateParameter("X-SK-Partner", EndPointsConfig.PartnerName, ParameterType.HttpHeader);
             request.AddOrUpdateParameter("X-SK-API-KEY", EndPointsConfig.WsKey, ParameterType.HttpHeader);
             request.AddOrUpdateParameter("X-SK-API-SECRET", EndPointsConfig.WsSecret, ParameterType.HttpHeader);
             request.AddOrUpdateParameter("user-agent", UserAgent.ObderexApIv3, ParameterType.HttpHeader);

@@ -27,13 +27,9 @@ namespace RemoteServer.Core.Model
         public string partner { get; set; }
         public int is_social_available { get; set; }
 
-        /// <summary>
-        /// The default partner text is the same as EndPointsConfig.PartnerName, but it is written
-        /// out here instead of being read from that constant.
-        /// </summary>
         public UserRegister(string login, string password, string firstName, string pin, string email = null,
             int isSocialAvailable = 0, string lang = null, string lastName = null, string promotionCode = null,
-            string mobileNumber = null, int? allowParentingMaterial = 0, string partner = "obderex")
+            string mobileNumber = null, int? allowParentingMaterial = 0, string partner = EndPointsConfig.PartnerName)
         {
             this.login = login;
             this.password = password;
