@@ -178,7 +178,7 @@ namespace RemoteServer.Core
             var request = new RestRequest(EndPointsConfig.UserRegister);
             request.Method = Method.POST;
             AddOrUpdateRegisterForgotPasswordHeaders(request);
-            request.AddJsonBody(userRegister, "application/json");
+            request.AddJsonBody(userRegister, RestContentType.Json);
             var result = await restClient.ExecuteAsync(request);
 
             if (!string.IsNullOrEmpty(result.ErrorMessage))
@@ -205,7 +205,7 @@ namespace RemoteServer.Core
             {
                 email = login.login
             };
-            request.AddJsonBody(parametes, "application/json");
+            request.AddJsonBody(parametes, RestContentType.Json);
             AddOrUpdateRegisterForgotPasswordHeaders(request);
 
             var response = await restClient.ExecuteAsync<object>(request);
@@ -247,7 +247,7 @@ namespace RemoteServer.Core
                 RequestFormat = DataFormat.Json,
             };
 
-            restRequest.AddJsonBody(DiffieHellman.GetConfigRequest(SystemInformation.Device.GetConfigDeviceUuid().ToString()), "application/json");
+            restRequest.AddJsonBody(DiffieHellman.GetConfigRequest(SystemInformation.Device.GetConfigDeviceUuid().ToString()), RestContentType.Json);
             var response = await _restClient.ExecuteAsync<ConfigKeys>(restRequest);
             return await DiffieHellman.GenerateKeys(response.Data, SystemInformation.Device.GetConfigDeviceUuid().ToString());
         }
@@ -261,7 +261,7 @@ namespace RemoteServer.Core
                 RequestFormat = DataFormat.Json
             };
 
-            restRequest.AddJsonBody(new LoginJWT(username, password), "application/json");
+            restRequest.AddJsonBody(new LoginJWT(username, password), RestContentType.Json);
             var response = await _restClient.ExecuteAsync<TokenJWT>(restRequest);
             if (!response.IsSuccessful)
                 return response;
@@ -312,7 +312,7 @@ namespace RemoteServer.Core
                 RequestFormat = DataFormat.Json
             };
 
-            restRequest.AddJsonBody(new RefreshJWT(refreshToken), "application/json");
+            restRequest.AddJsonBody(new RefreshJWT(refreshToken), RestContentType.Json);
             var response = await _restClient.ExecuteAsync<TokenJWT>(restRequest);
             return response;
         }
@@ -357,7 +357,7 @@ namespace RemoteServer.Core
                     version_code = SystemInformation.Version.Code,
                     version_name = SystemInformation.Version.Name
                 }
-            }, "application/json");
+            }, RestContentType.Json);
             var result = await RefreshTokenIfNeeded<object>(restRequest);
             
             //I'm sending this two requests to create config for specific device - default setting
@@ -451,7 +451,7 @@ namespace RemoteServer.Core
                 {"X-SK-API-KEY", EndPointsConfig.WsKey},
                 {"X-SK-API-SECRET", EndPointsConfig.WsSecret},
                 {"User-Agent", UserAgent.ObderexApIv3},
-                {"Accept", "application/json"}
+                {"Accept", RestContentType.Json}
             };
         }
 
@@ -468,7 +468,7 @@ namespace RemoteServer.Core
             string language = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
             return new Dictionary<string, string>
             {
-                {"Accept", "text/html"},
+                {"Accept", RestContentType.Html},
                 {"Accept-Language", language},
                 {"X-SK-Partner", EndPointsConfig.PartnerName},
                 {"X-SK-API-KEY", EndPointsConfig.WsKey},
@@ -507,7 +507,7 @@ namespace RemoteServer.Core
         public async Task<IRestResponse<string>> SetCategoriesList(string childUuid, CategoriesList categoriesList)
         {
             var restRequest = new RestRequest(EndPointsConfig.InternetCategoryList(childUuid), Method.PUT);
-            restRequest.AddJsonBody(categoriesList, "application/json");
+            restRequest.AddJsonBody(categoriesList, RestContentType.Json);
             restRequest = SetRequestHeaders(restRequest);
             return await RefreshTokenIfNeeded<string>(restRequest);
         }
@@ -522,7 +522,7 @@ namespace RemoteServer.Core
         public async Task<IRestResponse<string>> SetBlackWhiteList(string childUuid, UrlItem urlItem)
         {
             var restRequest = new RestRequest(EndPointsConfig.InternetBlackWhiteList(childUuid), Method.POST);
-            restRequest.AddJsonBody(urlItem, "application/json");
+            restRequest.AddJsonBody(urlItem, RestContentType.Json);
             restRequest = SetRequestHeaders(restRequest);
             return await RefreshTokenIfNeeded<string>(restRequest);
         }
@@ -530,7 +530,7 @@ namespace RemoteServer.Core
         public async Task<IRestResponse<string>> DeleteBlackWhiteUrl(string childUuid, string url)
         {
             var restRequest = new RestRequest(EndPointsConfig.InternetBlackWhiteList(childUuid), Method.DELETE);
-            restRequest.AddJsonBody(new {url}, "application/json");
+            restRequest.AddJsonBody(new {url}, RestContentType.Json);
             restRequest = SetRequestHeaders(restRequest);
             return await RefreshTokenIfNeeded<string>(restRequest);
         }
@@ -538,7 +538,7 @@ namespace RemoteServer.Core
         public async Task<IRestResponse<WebsiteVerification>> VerifyWebsite(string childUuid, string url)
         {
             var restRequest = new RestRequest(EndPointsConfig.InternetVerifyWebsite(childUuid), Method.POST);
-            restRequest.AddJsonBody(new {url}, "application/json");
+            restRequest.AddJsonBody(new {url}, RestContentType.Json);
             restRequest = SetRequestHeaders(restRequest);
             return await RefreshTokenIfNeeded<WebsiteVerification>(restRequest);
         }
@@ -549,7 +549,7 @@ namespace RemoteServer.Core
             restRequest.AddJsonBody(new
             {
                 type = "windows"
-            }, "application/json");
+            }, RestContentType.Json);
 
             restRequest = SetRequestHeaders(restRequest);
             return await RefreshTokenIfNeeded<Applications>(restRequest);
@@ -558,7 +558,7 @@ namespace RemoteServer.Core
         public async Task<IRestResponse<object>> UpdateApplication(string childUuid, Application application)
         {
             var restRequest = new RestRequest(EndPointsConfig.Applications(childUuid), Method.PUT);
-            restRequest.AddJsonBody(application, "application/json");
+            restRequest.AddJsonBody(application, RestContentType.Json);
             restRequest = SetRequestHeaders(restRequest);
             return await RefreshTokenIfNeeded<object>(restRequest);
         }
@@ -566,7 +566,7 @@ namespace RemoteServer.Core
         public async Task<IRestResponse<string>> SetApplication(string childUuid, ApplicationAdd application)
         {
             var restRequest = new RestRequest(EndPointsConfig.Applications(childUuid), Method.POST);
-            restRequest.AddJsonBody(application, "application/json");
+            restRequest.AddJsonBody(application, RestContentType.Json);
             restRequest = SetRequestHeaders(restRequest);
             return await RefreshTokenIfNeeded<string>(restRequest);
         }
@@ -590,7 +590,7 @@ namespace RemoteServer.Core
             var restRequest = new RestRequest(EndPointsConfig.ScreenTime(childUuid), Method.POST);
 
             var usageTime = new UsageTime {device_usage_time = deviceUsageTimeList, internet_usage_time = internetUsageTimeList};
-            restRequest.AddJsonBody(usageTime, "application/json");
+            restRequest.AddJsonBody(usageTime, RestContentType.Json);
             return await RefreshTokenIfNeeded<string>(restRequest);
         }
         
@@ -603,7 +603,7 @@ namespace RemoteServer.Core
                 old_password = currentPassword,
                 new_password = newPassword,
                 close_sessions = isCloseSession
-            }, "application/json");
+            }, RestContentType.Json);
             return await RefreshTokenIfNeeded<string>(restRequest);
         }
         
@@ -611,7 +611,7 @@ namespace RemoteServer.Core
         {
             var restRequest = new RestRequest(EndPointsConfig.DeviceConfig(deviceUuid), Method.POST);
             restRequest = SetRequestHeaders(restRequest);
-            restRequest.AddJsonBody(deviceConfig, "application/json");
+            restRequest.AddJsonBody(deviceConfig, RestContentType.Json);
             return await RefreshTokenIfNeeded<string>(restRequest);
         }
         
@@ -624,7 +624,7 @@ namespace RemoteServer.Core
         {
             var restRequest = new RestRequest(EndPointsConfig.DeviceBatteryConfig(deviceUuid), Method.PUT);
             restRequest = SetRequestHeaders(restRequest);
-            restRequest.AddJsonBody(new {profile_uuid = profileUuid, battery = deviceBattery}, "application/json");
+            restRequest.AddJsonBody(new {profile_uuid = profileUuid, battery = deviceBattery}, RestContentType.Json);
             return await RefreshTokenIfNeeded<object>(restRequest);
         }
 
@@ -638,7 +638,7 @@ namespace RemoteServer.Core
         {
             var restRequest = new RestRequest(EndPointsConfig.DeviceVolumeConfig(deviceUuid), Method.PUT);
             restRequest = SetRequestHeaders(restRequest);
-            restRequest.AddJsonBody(new {profile_uuid = profileUuid, volume = deviceVolume}, "application/json");
+            restRequest.AddJsonBody(new {profile_uuid = profileUuid, volume = deviceVolume}, RestContentType.Json);
             return await RefreshTokenIfNeeded<object>(restRequest);
         }
 
@@ -752,7 +752,7 @@ namespace RemoteServer.Core
         {
             var restRequest = new RestRequest(EndPointsConfig.AddNewProfile, Method.POST);
             restRequest = SetRequestHeaders(restRequest);
-            restRequest.AddJsonBody(addNewProfile, "application/json");
+            restRequest.AddJsonBody(addNewProfile, RestContentType.Json);
             return await RefreshTokenIfNeeded<object>(restRequest);
         }
 
@@ -779,7 +779,7 @@ namespace RemoteServer.Core
         {
             var restRequest = new RestRequest(EndPointsConfig.UserProvider, Method.POST);
             restRequest = SetRequestHeaders(restRequest);
-            restRequest.AddJsonBody(socialMediaProvider, "application/json");
+            restRequest.AddJsonBody(socialMediaProvider, RestContentType.Json);
             var response = await RefreshTokenIfNeeded<TokenJWT>(restRequest);
 
             if (response.StatusCode == HttpStatusCode.Forbidden && response.Content.Contains("User has disabled social login"))
