@@ -236,7 +236,7 @@ namespace RemoteServer.Core
             request.AddOrUpdateParameter("X-SK-Partner", EndPointsConfig.PartnerName, ParameterType.HttpHeader);
             request.AddOrUpdateParameter("X-SK-API-KEY", EndPointsConfig.WsKey, ParameterType.HttpHeader);
             request.AddOrUpdateParameter("X-SK-API-SECRET", EndPointsConfig.WsSecret, ParameterType.HttpHeader);
-            request.AddOrUpdateParameter("user-agent", UserAgent.ObderexApIv3, ParameterType.HttpHeader);
+            request.AddOrUpdateParameter("user-agent", UserAgent.ObderexApiV3, ParameterType.HttpHeader);
             request.AddOrUpdateParameter("Accept-Language", language, ParameterType.HttpHeader);
         }
 
@@ -450,7 +450,7 @@ namespace RemoteServer.Core
                 {"X-SK-Partner", EndPointsConfig.PartnerName},
                 {"X-SK-API-KEY", EndPointsConfig.WsKey},
                 {"X-SK-API-SECRET", EndPointsConfig.WsSecret},
-                {"User-Agent", UserAgent.ObderexApIv3},
+                {"User-Agent", UserAgent.ObderexApiV3},
                 {"Accept", RestContentType.Json}
             };
         }
@@ -473,7 +473,7 @@ namespace RemoteServer.Core
                 {"X-SK-Partner", EndPointsConfig.PartnerName},
                 {"X-SK-API-KEY", EndPointsConfig.WsKey},
                 {"X-SK-API-SECRET", EndPointsConfig.WsSecret},
-                {"User-Agent", UserAgent.ObderexApIv3},
+                {"User-Agent", UserAgent.ObderexApiV3},
             };
         }
 
@@ -820,7 +820,7 @@ namespace RemoteServer.Core
             request.AddOrUpdateParameter("X-SK-Partner", EndPointsConfig.PartnerName, ParameterType.HttpHeader);
             request.AddOrUpdateParameter("X-SK-API-KEY", EndPointsConfig.WsKey, ParameterType.HttpHeader);
             request.AddOrUpdateParameter("X-SK-API-SECRET", EndPointsConfig.WsSecret, ParameterType.HttpHeader);
-            request.AddOrUpdateParameter("user-agent", UserAgent.ObderexApIv3, ParameterType.HttpHeader);
+            request.AddOrUpdateParameter("user-agent", UserAgent.ObderexApiV3, ParameterType.HttpHeader);
             request.AddOrUpdateParameter("Accept-Language", language, ParameterType.HttpHeader);
             return request;
         }

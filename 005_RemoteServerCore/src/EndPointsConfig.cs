@@ -91,7 +91,7 @@ namespace RemoteServer.Core
 
     public static class UserAgent
     {
-        private const string Mss = "Microsoft ";
+        private const string MicrosoftPrefix = "Microsoft ";
         
         private static readonly string Arch;
         private static readonly OperatingSystem OsVersion;
@@ -105,7 +105,7 @@ namespace RemoteServer.Core
         /// Lazy caches for the two identity strings, filled on first read.
         /// </summary>
         private static string _edge;
-        private static string _obderexApIv3;
+        private static string _obderexApiV3;
         
         /// <summary>
         /// Built once from Osn, Arch and Osv.Build. On a 64-bit OS where Osn is Windows NT 10.0 and
@@ -117,7 +117,7 @@ namespace RemoteServer.Core
                                             $"AppleWebKit/537.36 (KHTML, like Gecko) Chrome/70.0.3538.102 Safari/537.36 " +  
                                             $"Edge/18.{Osv.Build}");
 
-        public static string ObderexApIv3 => _obderexApIv3 ?? (_obderexApIv3 = $"Obderex Windows ({AppVersion}; Windows {Osv}; http://www.obderex.example) Obderex");
+        public static string ObderexApiV3 => _obderexApiV3 ?? (_obderexApiV3 = $"Obderex Windows ({AppVersion}; Windows {Osv}; http://www.obderex.example) Obderex");
 
         /// <summary>
         /// Fields are assigned in this order because later ones read earlier ones: OsName needs
@@ -128,7 +128,7 @@ namespace RemoteServer.Core
             Arch = Environment.Is64BitOperatingSystem ? "Win64; x64" : "Win32; x86";
             OsVersion = Environment.OSVersion;
             OsFullName = OsVersion.VersionString;
-            OsName = OsFullName.Replace(Mss, "");
+            OsName = OsFullName.Replace(MicrosoftPrefix, "");
             Osv = OsVersion.Version;
             // Removes the build and revision. With OsName Windows NT 10.0.17763.0 and Osv
             // 10.0.17763.0, the result is Windows NT 10.0; if that text is not found, the name

@@ -283,7 +283,7 @@ namespace NetworkFilter
                     request.Headers.Add(header.Key, header.Value);
                 }
             }
-            request.Headers.Add("User-Agent", UserAgent.ObderexApIv3);
+            request.Headers.Add("User-Agent", UserAgent.ObderexApiV3);
             if (data != null)
             {
                 var content = new StringContent(JsonConvert.SerializeObject(data), Encoding.UTF8, "application/json");
