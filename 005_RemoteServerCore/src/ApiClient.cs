@@ -25,7 +25,7 @@ namespace RemoteServer.Core
         private readonly IRestClient _restClient;
         private readonly IRestClient _catClient;
         private readonly int _volumeIntervalInSeconds = 1800;
-        private Timer _timer;
+        private Timer _timerHeartBeat;
         private Timer _timerBattery;
         private Timer _timerIntervalSettings;
         private int _threadSafeBoolBackValueNeedRefreshToken;
@@ -84,7 +84,7 @@ namespace RemoteServer.Core
         {
             try
             {
-                _timer = new Timer(async e =>
+                _timerHeartBeat = new Timer(async e =>
                 {
                     var currentSid = AppContext.Instance.FirstOrDefault<Repository.Model.CurrentUser>(AppContext.CurrentSid)?.Sid;
                     if (!string.IsNullOrEmpty(currentSid))
@@ -125,7 +125,7 @@ namespace RemoteServer.Core
             }
         }
 
-        public async Task CheckConfigKeysAndRefreshIsNeeded()
+        public async Task CheckConfigKeysAndRefreshIfNeeded()
         {
             if (string.IsNullOrEmpty(EndPointsConfig.WsKey) ||
                 string.IsNullOrEmpty(EndPointsConfig.WsSecret) ||
@@ -147,7 +147,7 @@ namespace RemoteServer.Core
 
         public async Task<bool> VerifyLogin(string email)
         {
-            await CheckConfigKeysAndRefreshIsNeeded();
+            await CheckConfigKeysAndRefreshIfNeeded();
             var request = new RestRequest(EndPointsConfig.VerifyLogin, Method.GET);
             request.AddParameter("login", email, ParameterType.QueryString);
             AddOrUpdateRegisterForgotPasswordHeaders(request);
@@ -174,7 +174,7 @@ namespace RemoteServer.Core
                 userRegister.lang = culture.TwoLetterISOLanguageName;
             }
 
-            await CheckConfigKeysAndRefreshIsNeeded();
+            await CheckConfigKeysAndRefreshIfNeeded();
             var request = new RestRequest(EndPointsConfig.UserRegister);
             request.Method = Method.POST;
             AddOrUpdateRegisterForgotPasswordHeaders(request);
@@ -199,13 +199,13 @@ namespace RemoteServer.Core
                 NullValueHandling = NullValueHandling.Include
             });
 
-            await CheckConfigKeysAndRefreshIsNeeded();
+            await CheckConfigKeysAndRefreshIfNeeded();
             var request = new RestRequest(EndPointsConfig.PasswordForgot, Method.POST);
-            var parametes = new
+            var parameters = new
             {
                 email = login.login
             };
-            request.AddJsonBody(parametes, RestContentType.Json);
+            request.AddJsonBody(parameters, RestContentType.Json);
             AddOrUpdateRegisterForgotPasswordHeaders(request);
 
             var response = await restClient.ExecuteAsync<object>(request);
@@ -254,7 +254,7 @@ namespace RemoteServer.Core
 
         public async Task<IRestResponse<TokenJWT>> Authenticate(string username, string password)
         {
-            await CheckConfigKeysAndRefreshIsNeeded();
+            await CheckConfigKeysAndRefreshIfNeeded();
             var restRequest = new RestRequest(EndPointsConfig.JwtToken)
             {
                 Method = Method.POST,
@@ -279,7 +279,7 @@ namespace RemoteServer.Core
 
         private async Task<IRestResponse<T>> RefreshTokenIfNeeded<T>(IRestRequest restRequest)
         {
-            await CheckConfigKeysAndRefreshIsNeeded();
+            await CheckConfigKeysAndRefreshIfNeeded();
             var response = await _restClient.ExecuteAsync<T>(restRequest);
             if (response.StatusCode != HttpStatusCode.Unauthorized)
                 return response;
@@ -306,7 +306,7 @@ namespace RemoteServer.Core
 
         private async Task<IRestResponse<TokenJWT>> RefreshToken(string refreshToken)
         {
-            await CheckConfigKeysAndRefreshIsNeeded();
+            await CheckConfigKeysAndRefreshIfNeeded();
             var restRequest = new RestRequest(EndPointsConfig.JwtTokenRefresh, Method.POST)
             {
                 RequestFormat = DataFormat.Json
