@@ -300,8 +300,7 @@ namespace RemoteServer.Core
 
             NeedRefreshToken = true;
 
-            response = await _restClient.ExecuteAsync<T>(restRequest);
-            return response;
+            return await _restClient.ExecuteAsync<T>(restRequest);
         }
 
         private async Task<IRestResponse<TokenJWT>> RefreshToken(string refreshToken)
@@ -313,24 +312,20 @@ namespace RemoteServer.Core
             };
 
             restRequest.AddJsonBody(new RefreshJWT(refreshToken), RestContentType.Json);
-            var response = await _restClient.ExecuteAsync<TokenJWT>(restRequest);
-            return response;
+            return await _restClient.ExecuteAsync<TokenJWT>(restRequest);
         }
 
         public async Task<IRestResponse<Childs>> GetChildren()
         {
             var restRequest = new RestRequest(EndPointsConfig.Childs, Method.GET);
-            var response = await RefreshTokenIfNeeded<Childs>(restRequest);
-
-            return response;
+            return await RefreshTokenIfNeeded<Childs>(restRequest);
         }
 
         public async Task<IRestResponse<Avatars>> GetAvatars()
         {
             var restRequest = new RestRequest(EndPointsConfig.Avatars, Method.GET);
             restRequest = SetRequestHeaders(restRequest);
-            var response = await RefreshTokenIfNeeded<Avatars>(restRequest);
-            return response;
+            return await RefreshTokenIfNeeded<Avatars>(restRequest);
         }
 
         public async Task<IRestResponse<object>> SetChildToThisDevice(KidRequest kidRequest)
@@ -404,8 +399,7 @@ namespace RemoteServer.Core
             if (user == null)
                 return null;
             restRequest.AddOrUpdateParameter("Authorization", user.Token, ParameterType.HttpHeader);
-            var response = await RefreshTokenIfNeeded<Pin>(restRequest);
-            return response;
+            return await RefreshTokenIfNeeded<Pin>(restRequest);
         }
 
         public async Task<IRestResponse> ValidateUrl(Uri uri, string childUuid)
@@ -425,9 +419,7 @@ namespace RemoteServer.Core
             var response = await _restClient.ExecuteAsync<string>(categorizeInjectScreenRequest);
             if (response.StatusCode == HttpStatusCode.OK)
             {
-                string html = response.Content;
-                html = InjectLockScreenScript(html);
-                return html;
+                return InjectLockScreenScript(response.Content);
             }
 
             return null;
