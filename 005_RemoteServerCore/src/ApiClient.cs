@@ -25,7 +25,7 @@ namespace RemoteServer.Core
         private readonly IRestClient _restClient;
         private readonly IRestClient _catClient;
         private readonly int _volumeIntervalInSeconds = 1800;
-        private Timer _timer;
+        private Timer _timerHeartBeat;
         private Timer _timerBattery;
         private Timer _timerIntervalSettings;
         private int _threadSafeBoolBackValueNeedRefreshToken;
@@ -84,7 +84,7 @@ namespace RemoteServer.Core
         {
             try
             {
-                _timer = new Timer(async e =>
+                _timerHeartBeat = new Timer(async e =>
                 {
                     var currentSid = AppContext.Instance.FirstOrDefault<Repository.Model.CurrentUser>(AppContext.CurrentSid)?.Sid;
                     if (!string.IsNullOrEmpty(currentSid))
@@ -125,7 +125,7 @@ namespace RemoteServer.Core
             }
         }
 
-        public async Task CheckConfigKeysAndRefreshIsNeeded()
+        public async Task CheckConfigKeysAndRefreshIfNeeded()
         {
             if (string.IsNullOrEmpty(EndPointsConfig.WsKey) ||
                 string.IsNullOrEmpty(EndPointsConfig.WsSecret) ||
@@ -147,7 +147,7 @@ namespace RemoteServer.Core
 
         public async Task<bool> VerifyLogin(string email)
         {
-            await CheckConfigKeysAndRefreshIsNeeded();
+            await CheckConfigKeysAndRefreshIfNeeded();
             var request = new RestRequest(EndPointsConfig.VerifyLogin, Method.GET);
             request.AddParameter("login", email, ParameterType.QueryString);
             AddOrUpdateRegisterForgotPasswordHeaders(request);
@@ -174,11 +174,11 @@ namespace RemoteServer.Core
                 userRegister.lang = culture.TwoLetterISOLanguageName;
             }
 
-            await CheckConfigKeysAndRefreshIsNeeded();
-            var request = new RestRequest("v4/user");
+            await CheckConfigKeysAndRefreshIfNeeded();
+            var request = new RestRequest(EndPointsConfig.UserRegister);
             request.Method = Method.POST;
             AddOrUpdateRegisterForgotPasswordHeaders(request);
-            request.AddJsonBody(userRegister, "application/json");
+            request.AddJsonBody(userRegister, RestContentType.Json);
             var result = await restClient.ExecuteAsync(request);
 
             if (!string.IsNullOrEmpty(result.ErrorMessage))
@@ -199,13 +199,13 @@ namespace RemoteServer.Core
                 NullValueHandling = NullValueHandling.Include
             });
 
-            await CheckConfigKeysAndRefreshIsNeeded();
-            var request = new RestRequest("v4/user/password/forgot", Method.POST);
-            var parametes = new
+            await CheckConfigKeysAndRefreshIfNeeded();
+            var request = new RestRequest(EndPointsConfig.PasswordForgot, Method.POST);
+            var parameters = new
             {
                 email = login.login
             };
-            request.AddJsonBody(parametes, "application/json");
+            request.AddJsonBody(parameters, RestContentType.Json);
             AddOrUpdateRegisterForgotPasswordHeaders(request);
 
             var response = await restClient.ExecuteAsync<object>(request);
@@ -233,10 +233,10 @@ namespace RemoteServer.Core
                 language = cultureInfo.TwoLetterISOLanguageName;
             }
 
-            request.AddOrUpdateParameter("X-SK-Partner", "obderex", ParameterType.HttpHeader);
+            request.AddOrUpdateParameter("X-SK-Partner", EndPointsConfig.PartnerName, ParameterType.HttpHeader);
             request.AddOrUpdateParameter("X-SK-API-KEY", EndPointsConfig.WsKey, ParameterType.HttpHeader);
             request.AddOrUpdateParameter("X-SK-API-SECRET", EndPointsConfig.WsSecret, ParameterType.HttpHeader);
-            request.AddOrUpdateParameter("user-agent", UserAgent.ObderexApIv3, ParameterType.HttpHeader);
+            request.AddOrUpdateParameter("user-agent", UserAgent.ObderexApiV3, ParameterType.HttpHeader);
             request.AddOrUpdateParameter("Accept-Language", language, ParameterType.HttpHeader);
         }
 
@@ -247,21 +247,21 @@ namespace RemoteServer.Core
                 RequestFormat = DataFormat.Json,
             };
 
-            restRequest.AddJsonBody(DiffieHellman.GetConfigRequest(SystemInformation.Device.GetConfigDeviceUuid().ToString()), "application/json");
+            restRequest.AddJsonBody(DiffieHellman.GetConfigRequest(SystemInformation.Device.GetConfigDeviceUuid().ToString()), RestContentType.Json);
             var response = await _restClient.ExecuteAsync<ConfigKeys>(restRequest);
             return await DiffieHellman.GenerateKeys(response.Data, SystemInformation.Device.GetConfigDeviceUuid().ToString());
         }
 
         public async Task<IRestResponse<TokenJWT>> Authenticate(string username, string password)
         {
-            await CheckConfigKeysAndRefreshIsNeeded();
-            var restRequest = new RestRequest("v4/jwt/token")
+            await CheckConfigKeysAndRefreshIfNeeded();
+            var restRequest = new RestRequest(EndPointsConfig.JwtToken)
             {
                 Method = Method.POST,
                 RequestFormat = DataFormat.Json
             };
 
-            restRequest.AddJsonBody(new LoginJWT(username, password), "application/json");
+            restRequest.AddJsonBody(new LoginJWT(username, password), RestContentType.Json);
             var response = await _restClient.ExecuteAsync<TokenJWT>(restRequest);
             if (!response.IsSuccessful)
                 return response;
@@ -279,7 +279,7 @@ namespace RemoteServer.Core
 
         private async Task<IRestResponse<T>> RefreshTokenIfNeeded<T>(IRestRequest restRequest)
         {
-            await CheckConfigKeysAndRefreshIsNeeded();
+            await CheckConfigKeysAndRefreshIfNeeded();
             var response = await _restClient.ExecuteAsync<T>(restRequest);
             if (response.StatusCode != HttpStatusCode.Unauthorized)
                 return response;
@@ -300,37 +300,32 @@ namespace RemoteServer.Core
 
             NeedRefreshToken = true;
 
-            response = await _restClient.ExecuteAsync<T>(restRequest);
-            return response;
+            return await _restClient.ExecuteAsync<T>(restRequest);
         }
 
         private async Task<IRestResponse<TokenJWT>> RefreshToken(string refreshToken)
         {
-            await CheckConfigKeysAndRefreshIsNeeded();
-            var restRequest = new RestRequest("v4/jwt/refresh", Method.POST)
+            await CheckConfigKeysAndRefreshIfNeeded();
+            var restRequest = new RestRequest(EndPointsConfig.JwtTokenRefresh, Method.POST)
             {
                 RequestFormat = DataFormat.Json
             };
 
-            restRequest.AddJsonBody(new RefreshJWT(refreshToken), "application/json");
-            var response = await _restClient.ExecuteAsync<TokenJWT>(restRequest);
-            return response;
+            restRequest.AddJsonBody(new RefreshJWT(refreshToken), RestContentType.Json);
+            return await _restClient.ExecuteAsync<TokenJWT>(restRequest);
         }
 
         public async Task<IRestResponse<Childs>> GetChildren()
         {
             var restRequest = new RestRequest(EndPointsConfig.Childs, Method.GET);
-            var response = await RefreshTokenIfNeeded<Childs>(restRequest);
-
-            return response;
+            return await RefreshTokenIfNeeded<Childs>(restRequest);
         }
 
         public async Task<IRestResponse<Avatars>> GetAvatars()
         {
             var restRequest = new RestRequest(EndPointsConfig.Avatars, Method.GET);
             restRequest = SetRequestHeaders(restRequest);
-            var response = await RefreshTokenIfNeeded<Avatars>(restRequest);
-            return response;
+            return await RefreshTokenIfNeeded<Avatars>(restRequest);
         }
 
         public async Task<IRestResponse<object>> SetChildToThisDevice(KidRequest kidRequest)
@@ -357,7 +352,7 @@ namespace RemoteServer.Core
                     version_code = SystemInformation.Version.Code,
                     version_name = SystemInformation.Version.Name
                 }
-            }, "application/json");
+            }, RestContentType.Json);
             var result = await RefreshTokenIfNeeded<object>(restRequest);
             
             //I'm sending this two requests to create config for specific device - default setting
@@ -404,8 +399,7 @@ namespace RemoteServer.Core
             if (user == null)
                 return null;
             restRequest.AddOrUpdateParameter("Authorization", user.Token, ParameterType.HttpHeader);
-            var response = await RefreshTokenIfNeeded<Pin>(restRequest);
-            return response;
+            return await RefreshTokenIfNeeded<Pin>(restRequest);
         }
 
         public async Task<IRestResponse> ValidateUrl(Uri uri, string childUuid)
@@ -425,9 +419,7 @@ namespace RemoteServer.Core
             var response = await _restClient.ExecuteAsync<string>(categorizeInjectScreenRequest);
             if (response.StatusCode == HttpStatusCode.OK)
             {
-                string html = response.Content;
-                html = InjectLockScreenScript(html);
-                return html;
+                return InjectLockScreenScript(response.Content);
             }
 
             return null;
@@ -447,11 +439,11 @@ namespace RemoteServer.Core
                 {"Connection", "Keep-Alive"},
                 {"UserAction", "1"},
                 {"Mode", "0"},
-                {"X-SK-Partner", "obderex"},
+                {"X-SK-Partner", EndPointsConfig.PartnerName},
                 {"X-SK-API-KEY", EndPointsConfig.WsKey},
                 {"X-SK-API-SECRET", EndPointsConfig.WsSecret},
-                {"User-Agent", UserAgent.ObderexApIv3},
-                {"Accept", "application/json"}
+                {"User-Agent", UserAgent.ObderexApiV3},
+                {"Accept", RestContentType.Json}
             };
         }
 
@@ -468,12 +460,12 @@ namespace RemoteServer.Core
             string language = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
             return new Dictionary<string, string>
             {
-                {"Accept", "text/html"},
+                {"Accept", RestContentType.Html},
                 {"Accept-Language", language},
-                {"X-SK-Partner", "obderex"},
+                {"X-SK-Partner", EndPointsConfig.PartnerName},
                 {"X-SK-API-KEY", EndPointsConfig.WsKey},
                 {"X-SK-API-SECRET", EndPointsConfig.WsSecret},
-                {"User-Agent", UserAgent.ObderexApIv3},
+                {"User-Agent", UserAgent.ObderexApiV3},
             };
         }
 
@@ -507,7 +499,7 @@ namespace RemoteServer.Core
         public async Task<IRestResponse<string>> SetCategoriesList(string childUuid, CategoriesList categoriesList)
         {
             var restRequest = new RestRequest(EndPointsConfig.InternetCategoryList(childUuid), Method.PUT);
-            restRequest.AddJsonBody(categoriesList, "application/json");
+            restRequest.AddJsonBody(categoriesList, RestContentType.Json);
             restRequest = SetRequestHeaders(restRequest);
             return await RefreshTokenIfNeeded<string>(restRequest);
         }
@@ -522,7 +514,7 @@ namespace RemoteServer.Core
         public async Task<IRestResponse<string>> SetBlackWhiteList(string childUuid, UrlItem urlItem)
         {
             var restRequest = new RestRequest(EndPointsConfig.InternetBlackWhiteList(childUuid), Method.POST);
-            restRequest.AddJsonBody(urlItem, "application/json");
+            restRequest.AddJsonBody(urlItem, RestContentType.Json);
             restRequest = SetRequestHeaders(restRequest);
             return await RefreshTokenIfNeeded<string>(restRequest);
         }
@@ -530,7 +522,7 @@ namespace RemoteServer.Core
         public async Task<IRestResponse<string>> DeleteBlackWhiteUrl(string childUuid, string url)
         {
             var restRequest = new RestRequest(EndPointsConfig.InternetBlackWhiteList(childUuid), Method.DELETE);
-            restRequest.AddJsonBody(new {url}, "application/json");
+            restRequest.AddJsonBody(new {url}, RestContentType.Json);
             restRequest = SetRequestHeaders(restRequest);
             return await RefreshTokenIfNeeded<string>(restRequest);
         }
@@ -538,7 +530,7 @@ namespace RemoteServer.Core
         public async Task<IRestResponse<WebsiteVerification>> VerifyWebsite(string childUuid, string url)
         {
             var restRequest = new RestRequest(EndPointsConfig.InternetVerifyWebsite(childUuid), Method.POST);
-            restRequest.AddJsonBody(new {url}, "application/json");
+            restRequest.AddJsonBody(new {url}, RestContentType.Json);
             restRequest = SetRequestHeaders(restRequest);
             return await RefreshTokenIfNeeded<WebsiteVerification>(restRequest);
         }
@@ -549,7 +541,7 @@ namespace RemoteServer.Core
             restRequest.AddJsonBody(new
             {
                 type = "windows"
-            }, "application/json");
+            }, RestContentType.Json);
 
             restRequest = SetRequestHeaders(restRequest);
             return await RefreshTokenIfNeeded<Applications>(restRequest);
@@ -558,7 +550,7 @@ namespace RemoteServer.Core
         public async Task<IRestResponse<object>> UpdateApplication(string childUuid, Application application)
         {
             var restRequest = new RestRequest(EndPointsConfig.Applications(childUuid), Method.PUT);
-            restRequest.AddJsonBody(application, "application/json");
+            restRequest.AddJsonBody(application, RestContentType.Json);
             restRequest = SetRequestHeaders(restRequest);
             return await RefreshTokenIfNeeded<object>(restRequest);
         }
@@ -566,7 +558,7 @@ namespace RemoteServer.Core
         public async Task<IRestResponse<string>> SetApplication(string childUuid, ApplicationAdd application)
         {
             var restRequest = new RestRequest(EndPointsConfig.Applications(childUuid), Method.POST);
-            restRequest.AddJsonBody(application, "application/json");
+            restRequest.AddJsonBody(application, RestContentType.Json);
             restRequest = SetRequestHeaders(restRequest);
             return await RefreshTokenIfNeeded<string>(restRequest);
         }
@@ -590,7 +582,7 @@ namespace RemoteServer.Core
             var restRequest = new RestRequest(EndPointsConfig.ScreenTime(childUuid), Method.POST);
 
             var usageTime = new UsageTime {device_usage_time = deviceUsageTimeList, internet_usage_time = internetUsageTimeList};
-            restRequest.AddJsonBody(usageTime, "application/json");
+            restRequest.AddJsonBody(usageTime, RestContentType.Json);
             return await RefreshTokenIfNeeded<string>(restRequest);
         }
         
@@ -603,7 +595,7 @@ namespace RemoteServer.Core
                 old_password = currentPassword,
                 new_password = newPassword,
                 close_sessions = isCloseSession
-            }, "application/json");
+            }, RestContentType.Json);
             return await RefreshTokenIfNeeded<string>(restRequest);
         }
         
@@ -611,7 +603,7 @@ namespace RemoteServer.Core
         {
             var restRequest = new RestRequest(EndPointsConfig.DeviceConfig(deviceUuid), Method.POST);
             restRequest = SetRequestHeaders(restRequest);
-            restRequest.AddJsonBody(deviceConfig, "application/json");
+            restRequest.AddJsonBody(deviceConfig, RestContentType.Json);
             return await RefreshTokenIfNeeded<string>(restRequest);
         }
         
@@ -624,7 +616,7 @@ namespace RemoteServer.Core
         {
             var restRequest = new RestRequest(EndPointsConfig.DeviceBatteryConfig(deviceUuid), Method.PUT);
             restRequest = SetRequestHeaders(restRequest);
-            restRequest.AddJsonBody(new {profile_uuid = profileUuid, battery = deviceBattery}, "application/json");
+            restRequest.AddJsonBody(new {profile_uuid = profileUuid, battery = deviceBattery}, RestContentType.Json);
             return await RefreshTokenIfNeeded<object>(restRequest);
         }
 
@@ -638,7 +630,7 @@ namespace RemoteServer.Core
         {
             var restRequest = new RestRequest(EndPointsConfig.DeviceVolumeConfig(deviceUuid), Method.PUT);
             restRequest = SetRequestHeaders(restRequest);
-            restRequest.AddJsonBody(new {profile_uuid = profileUuid, volume = deviceVolume}, "application/json");
+            restRequest.AddJsonBody(new {profile_uuid = profileUuid, volume = deviceVolume}, RestContentType.Json);
             return await RefreshTokenIfNeeded<object>(restRequest);
         }
 
@@ -665,7 +657,7 @@ namespace RemoteServer.Core
         
         public async Task<IRestResponse<Client>> GetClient(string childUuid, bool subUser)
         {
-            var restRequest = new RestRequest("v4/client", Method.GET);
+            var restRequest = new RestRequest(EndPointsConfig.Client, Method.GET);
             restRequest = SetRequestHeaders(restRequest);
             if (!string.IsNullOrEmpty(childUuid) && !subUser)
                 restRequest.AddParameter("kid_id", childUuid, ParameterType.QueryString);
@@ -752,7 +744,7 @@ namespace RemoteServer.Core
         {
             var restRequest = new RestRequest(EndPointsConfig.AddNewProfile, Method.POST);
             restRequest = SetRequestHeaders(restRequest);
-            restRequest.AddJsonBody(addNewProfile, "application/json");
+            restRequest.AddJsonBody(addNewProfile, RestContentType.Json);
             return await RefreshTokenIfNeeded<object>(restRequest);
         }
 
@@ -779,7 +771,7 @@ namespace RemoteServer.Core
         {
             var restRequest = new RestRequest(EndPointsConfig.UserProvider, Method.POST);
             restRequest = SetRequestHeaders(restRequest);
-            restRequest.AddJsonBody(socialMediaProvider, "application/json");
+            restRequest.AddJsonBody(socialMediaProvider, RestContentType.Json);
             var response = await RefreshTokenIfNeeded<TokenJWT>(restRequest);
 
             if (response.StatusCode == HttpStatusCode.Forbidden && response.Content.Contains("User has disabled social login"))
@@ -817,10 +809,10 @@ namespace RemoteServer.Core
                 language = cultureInfo.TwoLetterISOLanguageName;
             }
 
-            request.AddOrUpdateParameter("X-SK-Partner", "obderex", ParameterType.HttpHeader);
+            request.AddOrUpdateParameter("X-SK-Partner", EndPointsConfig.PartnerName, ParameterType.HttpHeader);
             request.AddOrUpdateParameter("X-SK-API-KEY", EndPointsConfig.WsKey, ParameterType.HttpHeader);
             request.AddOrUpdateParameter("X-SK-API-SECRET", EndPointsConfig.WsSecret, ParameterType.HttpHeader);
-            request.AddOrUpdateParameter("user-agent", UserAgent.ObderexApIv3, ParameterType.HttpHeader);
+            request.AddOrUpdateParameter("user-agent", UserAgent.ObderexApiV3, ParameterType.HttpHeader);
             request.AddOrUpdateParameter("Accept-Language", language, ParameterType.HttpHeader);
             return request;
         }
