@@ -300,7 +300,7 @@ namespace ParentalControl.ViewModels
             var pin = GenerateRandomPin();
             return _signInWindow.ShowPinDialog(pin, socialMediaType) && await SignalSender.Instance.RegisterUser(
                        new UserRegister(email, string.Empty, firstName, pin,
-                           email, Convert.ToInt32(true), null, null, null, null, 0, "obderex"));
+                           email, Convert.ToInt32(true), null, null, null, null, 0, EndPointsConfig.PartnerName));
         }
 
         private string GenerateRandomPin()

@@ -22,6 +22,7 @@ using ParentalControl.Command;
 using ParentalControl.Helpers;
 using ParentalControl.Views;
 using ParentalControl.Views.Base;
+using RemoteServer.Core;
 using RemoteServer.Core.Model;
 
 #endregion
@@ -349,7 +350,7 @@ namespace ParentalControl.ViewModels
                 Convert.ToInt32(AcceptSocialMediaLogin),
                 null, null, null, null,
                 0
-                , "obderex");
+                , EndPointsConfig.PartnerName);
             
             var registered = await SignalSender.Instance.RegisterUser(user);
 

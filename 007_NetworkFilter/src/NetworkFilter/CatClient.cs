@@ -199,7 +199,7 @@ namespace NetworkFilter
                 ["Mode"] = "0",
                 ["Request"] = uri.ToString(),
                 ["UserId"] = childUuid,
-                ["X-SK-Partner"] = "obderex",
+                ["X-SK-Partner"] = EndPointsConfig.PartnerName,
                 ["X-SK-SIGNATURE"] = SignValidationRequest(uri, childUuid),
                 ["X-SK-API-KEY"] = EndPointsConfig.WsKey,
                 ["X-SK-API-SECRET"] = EndPointsConfig.WsSecret
@@ -233,7 +233,7 @@ namespace NetworkFilter
         private static void AcceptJson(HttpRequestMessage request)
         {
             request.Headers.Accept.Clear();
-            request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(RestContentType.Json));
         }
 
         /// <summary>
@@ -285,7 +285,7 @@ namespace NetworkFilter
             request.Headers.Add("User-Agent", UserAgent.ObderexApiV3);
             if (data != null)
             {
-                request.Content = new StringContent(JsonConvert.SerializeObject(data), Encoding.UTF8, "application/json");
+                request.Content = new StringContent(JsonConvert.SerializeObject(data), Encoding.UTF8, RestContentType.Json);
             }
             return request;
         }
